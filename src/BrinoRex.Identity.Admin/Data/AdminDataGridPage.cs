@@ -1,0 +1,5 @@
+using System.Collections.Generic;
+
+namespace BrinoRex.Identity.Admin.Models;
+
+public record AdminDataGridPage(ICollection<DataRow> Items, long TotalCount);

@@ -1,0 +1,3 @@
+namespace BrinoRex.Identity.Admin.Models;
+
+public record AdminDataGridRequest(int StartIndex, int? Count, string SortField, bool SortDescending);

@@ -1,0 +1,5 @@
+using System;
+
+namespace BrinoRex.Identity.Admin.Models;
+
+public record TableUserInfo(string UserId, int RowCount, DateTime? LastModified);
