@@ -127,7 +127,7 @@ public class AbacAuthorizationService : IBrinoRexAuthorizationService
 
         try
         {
-            var result = await policy.EvaluateAsync(user, null, evaluationContext);
+            var result = await policy.EvaluateAsync<object?>(user, null, evaluationContext);
             if (!result)
             {
                 _lastFailureReason = policy.GetDenialReason() ?? $"Policy '{policyName}' denied access";
