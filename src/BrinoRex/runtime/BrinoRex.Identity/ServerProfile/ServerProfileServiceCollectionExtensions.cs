@@ -19,7 +19,7 @@ public static class ServerProfileServiceCollectionExtensions
     {
         services.TryAddScoped<IServerProfileService>(sp =>
             new ServerProfileService(
-                sp.GetRequiredService<BrinoRex.Persistence.IIdentityStorage>(),
+                sp.GetRequiredService<IIdentityStorage>(),
                 sp.GetRequiredService<HttpClient>()));
 
         return services;
