@@ -6,7 +6,6 @@ using BrinoRex.Core.Identity;
 using BrinoRex.Core.IO;
 using BrinoRex.Core.Storage;
 using BrinoRex.Identity.Local;
-using BrinoRex.Identity.Permission;
 using BrinoRex.Identity.Users;
 
 namespace BrinoRex.Identity.Hybrid;
