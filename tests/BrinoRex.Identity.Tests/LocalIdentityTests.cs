@@ -10,6 +10,7 @@ using BrinoRex.Identity.Hybrid;
 using BrinoRex.Identity.Local;
 using BrinoRex.Identity.Migration;
 using BrinoRex.Identity.Offline;
+using BrinoRex.Identity.Storage;
 using BrinoRex.Identity.Users;
 using Microsoft.Extensions.DependencyInjection;
 using ServerProfileModel = BrinoRex.Identity.ServerProfile.ServerProfile;
@@ -202,7 +203,7 @@ public class LocalIdentityTests : IDisposable
     [Fact]
     public async Task Migration_MovesBoundUsersToTheirCanonicalId()
     {
-        var appData = new TestAppDataStore();
+        var appData = new IdentitySqliteAppDataStore(Path.Combine(_root, "app.db"), _root);
         var paths = new TestUserDataPath(_root);
         var sp = Build(extra: s => s.AddSingleton<IAppDataStore>(appData).AddSingleton<IUserDataPath>(paths));
         using var scope = sp.CreateScope();
@@ -224,6 +225,7 @@ public class LocalIdentityTests : IDisposable
             Bound("ivy"),                           // unbound: stays
         });
         await store.SetLastSignedInUserIdAsync("frank");
+        await appData.InitializeAsync();
         var kv = appData.GetKeyValue("core");
         kv.Set("user:frank:theme", "dark");
         kv.Set("user:gina:theme", "light");
@@ -269,7 +271,7 @@ public class LocalIdentityTests : IDisposable
     [Fact]
     public async Task CanonicalIds_RemoteMappingIsStoredAndReused()
     {
-        var appData = new TestAppDataStore();
+        var appData = new IdentitySqliteAppDataStore(Path.Combine(_root, "app.db"), _root);
         var ids = Build(extra: s => s.AddSingleton<IAppDataStore>(appData)).GetRequiredService<ICanonicalUserIdService>();
         var remote = new RemoteUserIdentity("oidc", "http://localhost:8080/realms/demo", "demo", "app", "sub-1");
 
@@ -393,31 +395,4 @@ public class LocalIdentityTests : IDisposable
     }
 
     private sealed record TestDevice(string? AppDataDirectory) : IDeviceFeatures;
-
-    /// <summary>A caller's app-data store: namespaced JSON key-value maps in memory.</summary>
-    private sealed class TestAppDataStore : IAppDataStore
-    {
-        private readonly Dictionary<string, TestKeyValueStore> _stores = new();
-        public bool IsInitialized { get; private set; }
-        public Task InitializeAsync() { IsInitialized = true; return Task.CompletedTask; }
-        public IKeyValueStore GetKeyValue(string ns) => _stores.TryGetValue(ns, out var s) ? s : _stores[ns] = new();
-        public void RegisterTable<T>(string ns, TableOptions? options = null) where T : class, BrinoRex.Core.Sync.ISyncableEntity, new() => throw new NotSupportedException();
-        public ISyncableStore<T> GetStore<T>() where T : class, BrinoRex.Core.Sync.ISyncableEntity, new() => throw new NotSupportedException();
-    }
-
-    private sealed class TestKeyValueStore : IKeyValueStore
-    {
-        private readonly Dictionary<string, string> _values = new();
-        public string? Get(string key) => _values.GetValueOrDefault(key);
-        public T? Get<T>(string key) => _values.TryGetValue(key, out var v) ? JsonSerializer.Deserialize<T>(v) : default;
-        public void Set(string key, string? value) { if (value == null) _values.Remove(key); else _values[key] = value; }
-        public void Set<T>(string key, T? value) => Set(key, value == null ? null : JsonSerializer.Serialize(value));
-        public void Remove(string key) => _values.Remove(key);
-        public IReadOnlyList<string> GetKeys() => _values.Keys.ToList();
-        public Task<string?> GetAsync(string key) => Task.FromResult(Get(key));
-        public Task<T?> GetAsync<T>(string key) => Task.FromResult(Get<T>(key));
-        public Task SetAsync(string key, string? value) { Set(key, value); return Task.CompletedTask; }
-        public Task SetAsync<T>(string key, T? value) { Set(key, value); return Task.CompletedTask; }
-        public Task RemoveAsync(string key) { Remove(key); return Task.CompletedTask; }
-    }
 }
