@@ -40,6 +40,7 @@ public sealed class StubServer : IAsyncDisposable
         AuthServerStub.Map(app.MapGroup(AuthServerStub.BasePath));
         ProfileServerStub.Map(app.MapGroup(ProfileServerStub.BasePath));
         DataServerStub.Map(app.MapGroup(DataServerStub.BasePath));
+        SharedProfileServerStub.Map(app.MapGroup(SharedProfileServerStub.BasePath));
 
         await app.StartAsync();
 

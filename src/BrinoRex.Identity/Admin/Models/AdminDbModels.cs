@@ -92,3 +92,23 @@ public record UserDataSummary(
     string UserId,
     UserProfileInfo? Profile,
     List<UserNamespaceData> Namespaces);
+
+/// <summary>
+/// The server-side profile of a user.
+/// </summary>
+/// <param name="UserId">The user ID.</param>
+/// <param name="DisplayName">Display name.</param>
+/// <param name="Email">Email address.</param>
+public record UserProfileInfo(
+    string UserId,
+    string? DisplayName,
+    string? Email);
+
+/// <summary>
+/// The rows a user holds in one namespace.
+/// </summary>
+/// <param name="Namespace">The namespace.</param>
+/// <param name="Rows">The user's rows in the namespace.</param>
+public record UserNamespaceData(
+    string Namespace,
+    List<DataRow> Rows);
