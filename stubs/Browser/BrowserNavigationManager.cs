@@ -1,5 +1,6 @@
 // Stand-in for the browser's address bar and history behind Blazor's NavigationManager: it starts at a base
-// URI and URI, and NavigateTo records the absolute target, moves Uri there and raises LocationChanged.
+// URI and URI, and NavigateTo records the absolute target, moves Uri there (with the entry's history state) and
+// raises LocationChanged.
 using Microsoft.AspNetCore.Components;
 
 namespace BrinoRex.Stubs.Browser;
@@ -34,6 +35,7 @@ public sealed class BrowserNavigationManager : NavigationManager
         else
             _history.Add(absolute);
         Uri = absolute;
+        HistoryEntryState = options.HistoryEntryState;
         NotifyLocationChanged(isInterceptedLink: false);
     }
 }

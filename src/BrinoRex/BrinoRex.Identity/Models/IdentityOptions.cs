@@ -123,7 +123,7 @@ public class OpenIdConnectOptions
     /// <summary>
     /// Additional parameters to send to the identity provider.
     /// </summary>
-    public Dictionary<string, string>? AdditionalParameters { get; set; }
+    public Dictionary<string, string>? AdditionalParameters { get; set; } = new();
 }
 
 /// <summary>
