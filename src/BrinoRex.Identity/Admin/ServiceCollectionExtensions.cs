@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using BrinoRex.Core.Identity;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
@@ -23,6 +24,13 @@ public static class ServiceCollectionExtensions
 
         // Register options
         services.AddSingleton(options);
+
+        if (options.AddDemoServers)
+        {
+            options.AddKeycloakServer("Keycloak (Demo)", options.DemoKeycloakUrl, options.DefaultRealm, true,
+                    options.DefaultAdminUsername, options.DefaultAdminPassword)
+                .AddSharedProfileServer("Shared Profile (Demo)", options.DemoSharedProfileUrl);
+        }
 
         // Register configuration storage
         // Preconfigured servers are handed to the browser storage
