@@ -40,6 +40,8 @@ public sealed class StubServer : IAsyncDisposable
         AuthServerStub.Map(app.MapGroup(AuthServerStub.BasePath));
         ProfileServerStub.Map(app.MapGroup(ProfileServerStub.BasePath));
         DataServerStub.Map(app.MapGroup(DataServerStub.BasePath));
+        SharedProfileServerStub.Map(app.MapGroup(SharedProfileServerStub.BasePath));
+        TenantServerStub.Map(app.MapGroup(TenantServerStub.BasePath));
 
         await app.StartAsync();
 
