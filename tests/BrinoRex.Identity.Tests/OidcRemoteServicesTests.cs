@@ -1,9 +1,19 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Claims;
 using BrinoRex.Core.Identity;
 using BrinoRex.Identity.Admin;
-using BrinoRex.Identity.Mock;
+using BrinoRex.Identity.Authorization;
+using BrinoRex.Identity.Offline;
+using BrinoRex.Identity.Storage;
+using BrinoRex.Identity.Tenants;
+using BrinoRex.Stubs.Browser;
 using BrinoRex.Stubs.Servers;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 
 namespace BrinoRex.Identity.Tests;
 
@@ -20,76 +30,142 @@ public class OidcRemoteServicesTests
         return $"http://127.0.0.1:{port}";
     }
 
-    private static IdentityOptions Options(StubServer server) => new()
+    // AddBrinoRexIdentity over the browser, navigation and (in OpenID Connect mode) sign-in stand-ins; one scope.
+    private static (IServiceProvider Services, BrowserSignIn SignIn) Host(Action<IdentityOptions> configure, bool oidc = true)
     {
-        ProfileApiEndpoint = server.Url(ProfileServerStub.BasePath),
-        SharedProfile = new SharedProfileOptions
+        var signIn = new BrowserSignIn();
+        var navigation = new BrowserNavigationManager("https://app.test/", "https://app.test/docs?tenant=acme");
+        var services = new ServiceCollection()
+            .AddSingleton<NavigationManager>(navigation)
+            .AddSingleton<IJSRuntime>(new BrowserJSRuntime(navigation))
+            .AddSingleton(Http)
+            .AddBrinoRexIdentity(o =>
+            {
+                if (oidc)
+                    o.UseKeycloak("http://127.0.0.1/realms/demo", "app");
+                else
+                    o.Mode = AuthenticationMode.Mock;
+                configure(o);
+            });
+        if (oidc)
+            services.AddSingleton<AuthenticationStateProvider>(signIn).AddSingleton<IAccessTokenProvider>(signIn);
+        return (services.BuildServiceProvider().CreateScope().ServiceProvider, signIn);
+    }
+
+    private static Action<IdentityOptions> Servers(StubServer server, Action<IdentityOptions>? more = null) => o =>
+    {
+        o.ProfileApiEndpoint = server.Url(ProfileServerStub.BasePath);
+        o.SharedProfile = new SharedProfileOptions
         {
             Enabled = true,
             EnableAdmin = true,
             ApiEndpoint = server.Url(SharedProfileServerStub.BasePath),
             SyncOnLogin = false
-        },
-        MultiTenant = new MultiTenantOptions { Enabled = true, TenantApiEndpoint = server.Url(TenantServerStub.BasePath) }
+        };
+        o.MultiTenant = new MultiTenantOptions { Enabled = true, TenantApiEndpoint = server.Url(TenantServerStub.BasePath) };
+        more?.Invoke(o);
     };
 
-    private static async Task<MockIdentityService> SignedIn(string userId = "demo-user")
+    private static async Task<IServiceProvider> SignedIn(Action<IdentityOptions> configure, string userId = "alice")
     {
-        var identity = new MockIdentityService(new MockIdentityOptions(), new MockCurrentUser());
-        await identity.LoginAsAsync(userId);
-        return identity;
+        var (services, signIn) = Host(configure);
+        await services.GetRequiredService<IIdentityService>().InitializeAsync();
+        signIn.SignIn(new Claim("sub", userId), new Claim("name", "Alice"), new Claim("permissions", """["tenant:read"]"""));
+        return services;
+    }
+
+    [Fact]
+    public async Task AddBrinoRexIdentity_registers_a_working_identity_in_either_mode()
+    {
+        var storages = new Dictionary<TokenStorage, Type>
+        {
+            [TokenStorage.Memory] = typeof(InMemoryIdentityStorage),
+            [TokenStorage.SessionStorage] = typeof(SessionStorageIdentityStorage),
+            [TokenStorage.LocalStorage] = typeof(LocalStorageIdentityStorage),
+            [TokenStorage.ProtectedBrowserStorage] = typeof(ProtectedBrowserStorageIdentityStorage)
+        };
+        foreach (var oidc in new[] { false, true })
+        foreach (var (storage, type) in storages)
+        foreach (var strategy in Enum.GetValues<TenantResolutionStrategy>())
+        {
+            var (services, _) = Host(o =>
+            {
+                o.TokenStorage.RefreshTokenStorage = storage;
+                o.MultiTenant = new MultiTenantOptions { Enabled = true, ResolutionStrategy = strategy };
+            }, oidc);
+            Assert.IsType(type, services.GetRequiredService<IIdentityStorage>());
+            Assert.Equal("acme", await services.GetRequiredService<ITenantResolver>().ResolveTenantIdAsync());
+            Assert.NotNull(services.GetRequiredService<ITenantContext>());
+            Assert.False(services.GetRequiredService<IIdentityService>().CurrentUser.IsAuthenticated);
+            Assert.NotNull(services.GetRequiredService<AuthenticationStateProvider>());
+            Assert.NotNull(services.GetRequiredService<IOfflineAuthenticationService>());
+            Assert.NotNull(services.GetRequiredService<IUserProfileService>());
+            Assert.NotNull(services.GetRequiredService<IUserPreferencesSync>());
+        }
+
+        foreach (var model in Enum.GetValues<PermissionModel>())
+        {
+            var services = await SignedIn(o => o.Authorization.Model = model);
+            var user = services.GetRequiredService<ICurrentUser>();
+            Assert.Equal(("alice", "Alice"), (user.UserId, user.DisplayName));
+            Assert.Same(user, services.GetRequiredService<IIdentityService>().CurrentUser);
+            services.GetService<InMemoryPolicyProvider>()?.AddResourcePolicy("Tenant", "read",
+                new PolicyBuilder().WithName("read-tenants").RequirePermission("tenant:read").Build());
+            var authorization = services.GetRequiredService<IAuthorizationService>();
+            Assert.True(await authorization.AuthorizeAsync(user, new Tenant(), "read"), model.ToString());
+            Assert.False(await authorization.AuthorizeAsync(user, new Tenant(), "delete"), model.ToString());
+            Assert.Equal(model != PermissionModel.RBAC, services.GetService<IBrinoRexAuthorizationService>() != null);
+        }
     }
 
     [Fact]
     public async Task Profile_is_read_and_updated_in_each_storage_mode()
     {
         await using var server = await StubServer.StartAsync();
-        var options = Options(server);
-        var user = (await SignedIn()).CurrentUser;
-        var storage = new InMemoryIdentityStorage();
-        var local = new LocalUserProfileService(user, storage);
-        var remote = new RemoteUserProfileService(options, user, Http);
-        var hybrid = new HybridUserProfileService(local, remote);
+        var local = await SignedIn(Servers(server, o => o.ProfileStorage = ProfileStorageMode.LocalOnly));
+        var profiles = local.GetRequiredService<IUserProfileService>();
+        Assert.Equal(("alice", "Alice"), ((await profiles.GetProfileAsync())!.UserId, (await profiles.GetProfileAsync())!.DisplayName));
+        await profiles.UpdateProfileAsync(new SharedProfile { DisplayName = "Local" });
+        Assert.Equal("Local", (await profiles.GetProfileAsync())!.DisplayName);
 
-        var fresh = await local.GetProfileAsync();
-        Assert.Equal(("demo-user", user.DisplayName), (fresh!.UserId, fresh.DisplayName));
-        await local.UpdateProfileAsync(new SharedProfile { DisplayName = "Local", Timezone = "UTC" });
-        Assert.Equal("Local", (await local.GetProfileAsync())!.DisplayName);
+        var remote = (await SignedIn(Servers(server, o => o.ProfileStorage = ProfileStorageMode.RemoteApi)))
+            .GetRequiredService<IUserProfileService>();
         Assert.Null(await remote.GetProfileAsync());
+        await remote.UpdateProfileAsync(new SharedProfile { DisplayName = "Remote", Timezone = "UTC" });
+        Assert.Equal(("Remote", "UTC"), ((await remote.GetProfileAsync())!.DisplayName, (await remote.GetProfileAsync())!.Timezone));
 
-        await remote.UpdateProfileAsync(new SharedProfile { DisplayName = "Remote" });
-        Assert.Equal(("demo-user", "Remote"), ((await remote.GetProfileAsync())!.UserId, (await remote.GetProfileAsync())!.DisplayName));
-
-        // Hybrid: the newer server copy replaces the older local one, and an update reaches both.
+        // Hybrid: the newer server copy replaces the local one, and an update reaches both.
+        var services = await SignedIn(Servers(server, o => o.ProfileStorage = ProfileStorageMode.Hybrid));
+        var hybrid = services.GetRequiredService<IUserProfileService>();
+        var local2 = services.GetRequiredService<LocalUserProfileService>();
         Assert.Equal("Remote", (await hybrid.GetProfileAsync())!.DisplayName);
-        Assert.Equal("Remote", (await local.GetProfileAsync())!.DisplayName);
+        Assert.Equal("Remote", (await local2.GetProfileAsync())!.DisplayName);
         await hybrid.UpdateProfileAsync(new SharedProfile { DisplayName = "Both" });
         Assert.Equal("Both", (await remote.GetProfileAsync())!.DisplayName);
 
         // Server unreachable: the local copy is written and read, and goes up once the server answers.
+        var options = services.GetRequiredService<IdentityOptions>();
         var endpoint = options.ProfileApiEndpoint;
         options.ProfileApiEndpoint = ClosedPortUrl();
         await hybrid.UpdateProfileAsync(new SharedProfile { DisplayName = "Offline" });
         Assert.Equal("Offline", (await hybrid.GetProfileAsync())!.DisplayName);
-        await Assert.ThrowsAsync<HttpRequestException>(() => remote.GetProfileAsync());
+        await Assert.ThrowsAsync<HttpRequestException>(() => services.GetRequiredService<RemoteUserProfileService>().GetProfileAsync());
         options.ProfileApiEndpoint = endpoint;
         Assert.Equal("Offline", (await hybrid.GetProfileAsync())!.DisplayName);
         Assert.Equal("Offline", (await remote.GetProfileAsync())!.DisplayName);
 
-        await (await SignedIn()).LogoutAsync();
-        var signedOut = new MockCurrentUser();
-        Assert.Null(await new HybridUserProfileService(new LocalUserProfileService(signedOut, storage),
-            new RemoteUserProfileService(options, signedOut, Http)).UpdateProfileAsync(new SharedProfile()));
+        var signedOut = Host(Servers(server, o => o.ProfileStorage = ProfileStorageMode.Hybrid)).Services;
+        Assert.Null(await signedOut.GetRequiredService<IUserProfileService>().GetProfileAsync());
+        Assert.Null(await signedOut.GetRequiredService<IUserProfileService>().UpdateProfileAsync(new SharedProfile()));
     }
 
     [Fact]
     public async Task Preferences_sync_both_ways_and_the_last_write_wins()
     {
         await using var server = await StubServer.StartAsync();
-        var options = Options(server);
-        var user = (await SignedIn()).CurrentUser;
-        var laptop = new UserPreferencesSync(options, user, new InMemoryIdentityStorage(), Http);
-        var phone = new UserPreferencesSync(options, user, new InMemoryIdentityStorage(), Http);
+        var laptopServices = await SignedIn(Servers(server));
+        var laptop = laptopServices.GetRequiredService<IUserPreferencesSync>();
+        var phone = (await SignedIn(Servers(server))).GetRequiredService<IUserPreferencesSync>();
 
         await laptop.SetPreferenceAsync("theme", "dark");
         await laptop.SetPreferenceAsync("language", "en-US");
@@ -102,12 +178,11 @@ public class OidcRemoteServicesTests
         Assert.Equal("en-US", await phone.GetPreferenceAsync("language"));
 
         var back = await laptop.SyncAsync();
-        Assert.Equal((0, 1), (back.ItemsSyncedToServer, back.ItemsSyncedFromServer));
-        Assert.Equal("light", await laptop.GetPreferenceAsync("theme"));
+        Assert.Equal((0, 1, "light"), (back.ItemsSyncedToServer, back.ItemsSyncedFromServer, await laptop.GetPreferenceAsync("theme")));
         var idle = await laptop.SyncAsync();
         Assert.Equal((0, 0), (idle.ItemsSyncedToServer, idle.ItemsSyncedFromServer));
 
-        // Both change "font"; the older write syncs last and loses, the newer one wins whichever syncs first.
+        // Both change a key: the newer write wins, whichever device syncs first.
         await laptop.SetPreferenceAsync("font", "serif");
         await phone.SetPreferenceAsync("font", "mono");
         await phone.SyncAsync();
@@ -121,7 +196,7 @@ public class OidcRemoteServicesTests
         var caughtUp = await phone.SyncAsync();
         Assert.Equal((0, 1, "l"), (caughtUp.ItemsSyncedToServer, caughtUp.ItemsSyncedFromServer, await phone.GetPreferenceAsync("size")));
 
-        options.ProfileApiEndpoint = ClosedPortUrl();
+        laptopServices.GetRequiredService<IdentityOptions>().ProfileApiEndpoint = ClosedPortUrl();
         var failed = await laptop.SyncAsync();
         Assert.False(failed.Success);
         Assert.NotNull(failed.ErrorMessage);
