@@ -201,4 +201,117 @@ public class OidcRemoteServicesTests
         Assert.False(failed.Success);
         Assert.NotNull(failed.ErrorMessage);
     }
+
+    [Fact]
+    public async Task Shared_profile_syncs_its_sync_fields_with_the_server()
+    {
+        await using var server = await StubServer.StartAsync();
+        var services = await SignedIn(Servers(server));
+        var shared = services.GetRequiredService<ISharedProfileService>();
+        var admin = services.GetRequiredService<ISharedProfileAdminService>();
+        var changes = new List<SharedProfile>();
+        shared.ProfileChanged += changes.Add;
+
+        var profile = await shared.GetSharedProfileAsync();
+        Assert.Equal(("alice", "Alice"), (profile!.UserId, profile.DisplayName));
+        Assert.Null(await admin.GetProfileAsync("alice"));
+
+        // Only the sync fields ("Preferences": theme and language) reach the server.
+        await shared.UpdateSharedProfileAsync(new Dictionary<string, object?> { ["theme"] = "dark", ["nickname"] = "Al" });
+        await shared.UpdateFieldAsync("DisplayName", "Alice A.");
+        var stored = await admin.GetProfileAsync("alice");
+        Assert.Equal(("dark", null), (stored!.ThemePreference, stored.DisplayName));
+        Assert.Empty(stored.CustomFields);
+        Assert.Equal(("dark", "Al", "Alice A."),
+            (shared.GetField<string>("ThemePreference"), shared.GetField<string>("nickname"), shared.GetField<string>("displayName")));
+
+        // Another application changes the profile on the server; a sync brings the sync fields here.
+        await admin.PatchProfileAsync("alice", new Dictionary<string, object?> { ["language"] = "de-DE", ["displayName"] = "Other" });
+        await shared.SyncFromServerAsync();
+        Assert.Equal(("de-DE", "Alice A.", "Al"),
+            (shared.GetField<string>("language"), shared.GetField<string>("displayName"), shared.GetField<string>("nickname")));
+        Assert.Equal(4, changes.Count);
+        Assert.Equal(30, shared.GetField("missing", 30));
+
+        // A change made while the server is unreachable is newer, so it wins at the next sync.
+        var options = services.GetRequiredService<IdentityOptions>().SharedProfile!;
+        var endpoint = options.ApiEndpoint;
+        options.ApiEndpoint = ClosedPortUrl();
+        await shared.UpdateFieldAsync("language", "fr-FR");
+        options.ApiEndpoint = endpoint;
+        await shared.SyncFromServerAsync();
+        Assert.Equal("fr-FR", (await admin.GetProfileAsync("alice"))!.PreferredLanguage);
+
+        // With SyncOnLogin the server's profile arrives when the user signs in.
+        var (other, signIn) = Host(Servers(server, o => o.SharedProfile!.SyncOnLogin = true));
+        var onLogin = other.GetRequiredService<ISharedProfileService>();
+        var arrived = new TaskCompletionSource<SharedProfile>(TaskCreationOptions.RunContinuationsAsynchronously);
+        onLogin.ProfileChanged += p => arrived.TrySetResult(p);
+        await other.GetRequiredService<IIdentityService>().InitializeAsync();
+        signIn.SignIn(new Claim("sub", "alice"));
+        Assert.Equal("fr-FR", (await arrived.Task.WaitAsync(TimeSpan.FromSeconds(10))).PreferredLanguage);
+    }
+
+    [Fact]
+    public async Task Shared_profile_admin_lists_gets_updates_patches_and_deletes_profiles()
+    {
+        await using var server = await StubServer.StartAsync();
+        var admin = Host(Servers(server)).Services.GetRequiredService<ISharedProfileAdminService>();
+        var changes = 0;
+        admin.ProfilesChanged += () => changes++;
+
+        await admin.UpdateProfileAsync("bob", new SharedProfile { DisplayName = "Bob", Timezone = "UTC" });
+        var carol = await admin.PatchProfileAsync("carol", new Dictionary<string, object?> { ["avatar"] = "c.png", ["team"] = "ops" });
+        Assert.Equal(("carol", "c.png"), (carol.UserId, carol.AvatarUrl));
+        Assert.Equal(["bob", "carol"], (await admin.GetAllProfilesAsync()).Select(p => p.UserId).Order());
+
+        var bob = await admin.PatchProfileAsync("bob", new Dictionary<string, object?> { ["timezone"] = "Europe/Berlin" });
+        Assert.Equal(("Bob", "Europe/Berlin"), (bob.DisplayName, bob.Timezone));
+        Assert.Equal("ops", (await admin.GetProfileAsync("carol"))!.CustomFields["team"]?.ToString());
+
+        await admin.DeleteProfileAsync("bob");
+        await admin.DeleteProfileAsync("bob");
+        Assert.Null(await admin.GetProfileAsync("bob"));
+        Assert.Equal(["carol"], (await admin.GetAllProfilesAsync()).Select(p => p.UserId));
+        Assert.Equal(4, changes);
+    }
+
+    [Fact]
+    public async Task Remote_tenants_and_members_are_managed_through_the_api()
+    {
+        await using var server = await StubServer.StartAsync();
+        var tenants = Host(Servers(server)).Services.GetRequiredService<ITenantService>();
+        Assert.IsType<RemoteTenantService>(tenants);
+
+        var acme = await tenants.CreateTenantAsync("acme", "Acme Inc.");
+        await tenants.CreateTenantAsync("beta");
+        Assert.Equal(("acme", "Acme Inc."), ((await tenants.GetTenantAsync(acme.TenantId))!.Name, acme.DisplayName));
+        await tenants.UpdateTenantAsync(new Tenant
+        {
+            TenantId = acme.TenantId, Name = "acme", DisplayName = "ACME", Metadata = new Dictionary<string, string> { ["plan"] = "pro" }
+        });
+        var updated = await tenants.GetTenantAsync(acme.TenantId);
+        Assert.Equal(("ACME", "pro"), (updated!.DisplayName, updated.Metadata["plan"]));
+        Assert.Equal(["acme", "beta"], (await tenants.ListTenantsAsync()).Select(t => t.Name));
+        Assert.Equal(["beta"], (await tenants.ListTenantsAsync(skip: 1, take: 5)).Select(t => t.Name));
+
+        await tenants.AddMemberAsync(acme.TenantId, "alice");
+        await tenants.AddMemberAsync(acme.TenantId, "bob", ["admin"]);
+        await Assert.ThrowsAsync<HttpRequestException>(() => tenants.AddMemberAsync(acme.TenantId, "bob"));
+        await tenants.UpdateMemberRolesAsync(acme.TenantId, "alice", ["editor", "viewer"]);
+        await tenants.SetOwnerAsync(acme.TenantId, "bob");
+        var members = await tenants.GetMembersAsync(acme.TenantId);
+        Assert.Equal([("alice", "editor,viewer", false), ("bob", "admin", true)],
+            members.Select(m => (m.UserId, string.Join(",", m.Roles), m.IsOwner)));
+
+        // The owner stays; other members can be removed.
+        await Assert.ThrowsAsync<HttpRequestException>(() => tenants.RemoveMemberAsync(acme.TenantId, "bob"));
+        await tenants.RemoveMemberAsync(acme.TenantId, "alice");
+        Assert.Equal(["bob"], (await tenants.GetMembersAsync(acme.TenantId)).Select(m => m.UserId));
+
+        await tenants.DeleteTenantAsync(acme.TenantId);
+        Assert.Null(await tenants.GetTenantAsync(acme.TenantId));
+        await Assert.ThrowsAsync<HttpRequestException>(() => tenants.DeleteTenantAsync(acme.TenantId));
+        await Assert.ThrowsAsync<HttpRequestException>(() => tenants.AddMemberAsync(acme.TenantId, "carol"));
+    }
 }
