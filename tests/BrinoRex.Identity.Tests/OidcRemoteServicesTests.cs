@@ -84,6 +84,13 @@ public class OidcRemoteServicesTests
             [TokenStorage.LocalStorage] = typeof(LocalStorageIdentityStorage),
             [TokenStorage.ProtectedBrowserStorage] = typeof(ProtectedBrowserStorageIdentityStorage)
         };
+        var resolvers = new Dictionary<TenantResolutionStrategy, Type>
+        {
+            [TenantResolutionStrategy.Subdomain] = typeof(SubdomainTenantResolver),
+            [TenantResolutionStrategy.PathSegment] = typeof(PathSegmentTenantResolver),
+            [TenantResolutionStrategy.Header] = typeof(HeaderTenantResolver),
+            [TenantResolutionStrategy.Cookie] = typeof(CookieTenantResolver)
+        };
         foreach (var oidc in new[] { false, true })
         foreach (var (storage, type) in storages)
         foreach (var strategy in Enum.GetValues<TenantResolutionStrategy>())
@@ -95,6 +102,8 @@ public class OidcRemoteServicesTests
             }, oidc);
             Assert.IsType(type, services.GetRequiredService<IIdentityStorage>());
             Assert.Equal("acme", await services.GetRequiredService<ITenantResolver>().ResolveTenantIdAsync());
+            if (resolvers.TryGetValue(strategy, out var resolver))
+                Assert.IsType(resolver, services.GetRequiredService(resolver));
             Assert.NotNull(services.GetRequiredService<ITenantContext>());
             Assert.False(services.GetRequiredService<IIdentityService>().CurrentUser.IsAuthenticated);
             Assert.NotNull(services.GetRequiredService<AuthenticationStateProvider>());

@@ -63,7 +63,7 @@ public class UserPreferencesSync : IUserPreferencesSync
                 .Where(l => !server.TryGetValue(l.Key, out var s) || LocalWins(l.Value, s, resolution))
                 .ToDictionary(l => l.Key, l => l.Value);
             var fromServer = server
-                .Where(s => !local.TryGetValue(s.Key, out var l) || !LocalWins(l, s.Value, resolution) && l.UpdatedAt != s.Value.UpdatedAt)
+                .Where(s => !local.TryGetValue(s.Key, out var l) || (!LocalWins(l, s.Value, resolution) && l.UpdatedAt != s.Value.UpdatedAt))
                 .ToList();
 
             if (toServer.Count > 0)
