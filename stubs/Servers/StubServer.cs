@@ -41,6 +41,7 @@ public sealed class StubServer : IAsyncDisposable
         ProfileServerStub.Map(app.MapGroup(ProfileServerStub.BasePath));
         DataServerStub.Map(app.MapGroup(DataServerStub.BasePath));
         SharedProfileServerStub.Map(app.MapGroup(SharedProfileServerStub.BasePath));
+        TenantServerStub.Map(app.MapGroup(TenantServerStub.BasePath));
 
         await app.StartAsync();
 

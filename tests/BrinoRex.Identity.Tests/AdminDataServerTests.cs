@@ -1,5 +1,6 @@
 using System.Text;
 using BrinoRex.Core.Identity;
+using BrinoRex.Identity.Admin;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Services;
 using BrinoRex.Identity.Mock;
@@ -81,7 +82,10 @@ public class AdminDataServerTests
         Assert.True(history[1].ServerRevision > history[0].ServerRevision && history[1].DeletedTs != null);
 
         // Shared profiles and the user summary.
-        var profiles = await admin.LookupSharedProfilesAsync(server.Url(SharedProfileServerStub.BasePath), ["u2", "nobody"]);
+        var sharedUrl = server.Url(SharedProfileServerStub.BasePath);
+        await new SharedProfileAdminService(new IdentityOptions { SharedProfile = new() { ApiEndpoint = sharedUrl } }, new HttpClient())
+            .UpdateProfileAsync("u2", new SharedProfile { DisplayName = "Grace" });
+        var profiles = await admin.LookupSharedProfilesAsync(sharedUrl, ["u2", "nobody"]);
         Assert.Equal(("u2", "Grace"), profiles.Select(p => (p.UserId, p.DisplayName)).Single());
         var summary = await admin.GetUserSummaryAsync(url, "u1");
         Assert.Equal("Ada", summary.Profile!.DisplayName);
