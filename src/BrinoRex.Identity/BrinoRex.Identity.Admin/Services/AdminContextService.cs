@@ -1,4 +1,3 @@
-using BrinoRex.Identity.Admin.Interfaces;
 using BrinoRex.Identity.Admin.Models;
 
 namespace BrinoRex.Identity.Admin.Services

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.JSInterop;
-using BrinoRex.Identity.Admin.Interfaces;
 using BrinoRex.Identity.Admin.Models;
 
 namespace BrinoRex.Identity.Admin.Services

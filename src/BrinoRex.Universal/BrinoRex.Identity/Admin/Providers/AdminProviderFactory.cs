@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
+using BrinoRex.Core.Identity;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Builtin;
 

@@ -1,3 +1,4 @@
+using BrinoRex.Core.Identity;
 using BrinoRex.Identity.Admin.Models;
 
 namespace BrinoRex.Identity.Admin.Providers;
