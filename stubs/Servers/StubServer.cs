@@ -40,6 +40,8 @@ public sealed class StubServer : IAsyncDisposable
         AuthServerStub.Map(app.MapGroup(AuthServerStub.BasePath));
         ProfileServerStub.Map(app.MapGroup(ProfileServerStub.BasePath));
         DataServerStub.Map(app.MapGroup(DataServerStub.BasePath));
+        KeycloakStub.Map(app.MapGroup(KeycloakStub.BasePath));
+        BrinoRexAppServerStub.Map(app.MapGroup(BrinoRexAppServerStub.BasePath));
 
         await app.StartAsync();
 
