@@ -9,8 +9,8 @@ using Microsoft.AspNetCore.Routing;
 namespace BrinoRex.Stubs.Servers;
 
 /// <summary>
-/// Keycloak endpoints, under <see cref="BasePath"/>. Seeded realms: "master" (user <see cref="AdminUsername"/>,
-/// public client "admin-cli", confidential client <see cref="ServiceClientId"/>) and "brinorex" (empty).
+/// Keycloak endpoints, under <see cref="BasePath"/>. Seeded realms, each with the public client "admin-cli":
+/// "master" (user <see cref="AdminUsername"/>, confidential client <see cref="ServiceClientId"/>) and "brinorex".
 /// </summary>
 public static class KeycloakStub
 {
@@ -100,10 +100,11 @@ public static class KeycloakStub
     /// </summary>
     public static void Map(RouteGroupBuilder keycloak)
     {
-        var realms = new Dictionary<string, Realm> { ["master"] = new("master"), ["brinorex"] = new("brinorex") };
+        var realms = new[] { "master", "brinorex" }.ToDictionary(name => name, name => new Realm(name));
+        foreach (var realm in realms.Values)
+            realm.Clients["admin-cli"] = new Client { ClientId = "admin-cli" };
         var administrator = new User { Username = AdminUsername, Password = AdminPassword };
         realms["master"].Users[administrator.Id] = administrator;
-        realms["master"].Clients["admin-cli"] = new Client { ClientId = "admin-cli" };
         realms["master"].Clients[ServiceClientId] = new Client { ClientId = ServiceClientId, Secret = ServiceClientSecret };
         var tokens = new HashSet<string>();
 
