@@ -74,8 +74,7 @@ public static class BrinoRexAppServerStub
             EmailVerified = false, u.CreatedAt, u.UpdatedAt, u.Attributes,
             Roles = roles.Where(r => u.RoleIds.Contains(r.Id)).Select(r => r.Name)
         };
-        object RoleJson(Role r) => r;
-        object UserRolesJson(User u) => new { Roles = roles.Where(r => u.RoleIds.Contains(r.Id)).Select(RoleJson) };
+        object UserRolesJson(User u) => new { Roles = roles.Where(r => u.RoleIds.Contains(r.Id)) };
         IResult UserNotFound(string id) => Error(404, "USER_NOT_FOUND", $"User '{id}' not found");
         IResult RoleNotFound(string id) => Error(404, "ROLE_NOT_FOUND", $"Role '{id}' not found");
 
@@ -153,16 +152,16 @@ public static class BrinoRexAppServerStub
             return Results.Json(UserRolesJson(user));
         });
 
-        admin.MapGet("/roles", () => Results.Json(new { Items = roles.Select(RoleJson) }));
+        admin.MapGet("/roles", () => Results.Json(new { Items = roles }));
         admin.MapGet("/roles/{id}", (string id) =>
-            roles.FirstOrDefault(r => r.Id == id) is { } r ? Results.Json(RoleJson(r)) : RoleNotFound(id));
+            roles.FirstOrDefault(r => r.Id == id) is { } r ? Results.Json(r) : RoleNotFound(id));
         admin.MapPost("/roles", (RoleInput input) =>
         {
             if (string.IsNullOrEmpty(input.Name)) return Error(400, "INVALID_REQUEST", "Role name is required");
             if (roles.Any(r => r.Name == input.Name)) return Error(409, "ROLE_EXISTS", $"Role '{input.Name}' already exists");
             var role = new Role { Name = input.Name, DisplayName = input.DisplayName, Description = input.Description, Permissions = input.Permissions ?? [] };
             roles.Add(role);
-            return Results.Json(RoleJson(role), statusCode: 201);
+            return Results.Json(role, statusCode: 201);
         });
         admin.MapPut("/roles/{id}", (string id, RoleInput input) =>
         {
@@ -171,7 +170,7 @@ public static class BrinoRexAppServerStub
             role.Description = input.Description ?? role.Description;
             role.Permissions = input.Permissions ?? role.Permissions;
             role.UpdatedAt = DateTime.UtcNow;
-            return Results.Json(RoleJson(role));
+            return Results.Json(role);
         });
         admin.MapDelete("/roles/{id}", (string id) =>
         {

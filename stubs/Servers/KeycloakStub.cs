@@ -164,7 +164,7 @@ public static class KeycloakStub
         RequiredActions = u.PasswordTemporary ? new[] { "UPDATE_PASSWORD" } : []
     };
 
-    private static object RoleJson(Role r) => new { r.Id, r.Name, r.Description, Composite = false, ClientRole = false };
+    private static object RoleJson(Role r) => new { r.Id, r.Name, r.Description };
 
     private static object GroupJson(Realm r, Group g) => new
     {

@@ -321,7 +321,7 @@ public class BuiltinAdminProvider : IAdminProvider
 
     private Task AddRoles(List<string> holder, List<string> roleIds)
     {
-        holder.AddRange(roleIds.Select(id => FindRole(id).Name).Except(holder).Distinct().ToList());
+        holder.AddRange(roleIds.Select(id => FindRole(id).Name).Except(holder).ToList());
         return Task.CompletedTask;
     }
 

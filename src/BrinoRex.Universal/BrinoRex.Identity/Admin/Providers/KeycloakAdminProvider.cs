@@ -208,7 +208,7 @@ public class KeycloakAdminProvider : IAdminProvider
 
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null)
     {
-        var request = new HttpRequestMessage(method, $"{BaseUrl}/admin/realms/{Uri.EscapeDataString(Realm)}/{path}");
+        using var request = new HttpRequestMessage(method, $"{BaseUrl}/admin/realms/{Uri.EscapeDataString(Realm)}/{path}");
         var token = await GetAccessTokenAsync();
         if (!string.IsNullOrEmpty(token))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
