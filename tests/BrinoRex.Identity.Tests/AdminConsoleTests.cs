@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
+using BrinoRex.Core.Identity;
+using BrinoRex.Identity.Admin;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
-using BrinoRex.Identity.Mock;
 using BrinoRex.Stubs.Browser;
 using BrinoRex.Stubs.Servers;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 
@@ -14,11 +16,17 @@ namespace BrinoRex.Identity.Tests;
 public class AdminConsoleTests
 {
     // Wires the admin services as AddBrinoRexIdentityAdmin does (that method is not in the build yet).
-    private static ServiceProvider Build(IJSRuntime js, List<AdminServer>? preconfigured = null, bool sharedProfiles = false)
+    // With sharedProfileApi, AddBrinoRexIdentity registers the shared-profile admin service over that API.
+    private static ServiceProvider Build(IJSRuntime js, List<AdminServer>? preconfigured = null, string? sharedProfileApi = null)
     {
-        var services = new ServiceCollection().AddSingleton(js).AddSingleton(new HttpClient());
-        if (sharedProfiles)
-            services.AddBrinoRexIdentityMock();
+        var services = new ServiceCollection().AddSingleton(js).AddSingleton(new HttpClient())
+            .AddSingleton<NavigationManager>(new BrowserNavigationManager("https://admin.test/", "https://admin.test/"));
+        if (sharedProfileApi != null)
+            services.AddBrinoRexIdentity(o =>
+            {
+                o.Mode = AuthenticationMode.Mock;
+                o.SharedProfile = new SharedProfileOptions { Enabled = true, EnableAdmin = true, ApiEndpoint = sharedProfileApi };
+            });
         services.AddScoped<IAdminConfigStorage>(sp => new BrowserAdminConfigStorage(sp.GetRequiredService<IJSRuntime>(), preconfigured ?? []));
         services.AddScoped<IServerConfigStorage>(sp => new BrowserServerConfigStorage(sp.GetRequiredService<IJSRuntime>()));
         services.AddScoped<IServerRegistry>(sp => new ServerRegistry(sp.GetRequiredService<IAdminConfigStorage>(), sp.GetRequiredService<HttpClient>()));
@@ -281,28 +289,36 @@ public class AdminConsoleTests
     }
 
     [Fact]
-    public async Task SharedProfile_and_DataServer_providers_manage_shared_profiles_and_unknown_types_are_refused()
+    public async Task SharedProfile_and_DataServer_providers_manage_profiles_on_the_stand_in_and_unknown_types_are_refused()
     {
-        using var sp = Build(new BrowserJSRuntime(), sharedProfiles: true);
+        await using var stub = await StubServer.StartAsync();
+        using var sp = Build(new BrowserJSRuntime(), sharedProfileApi: stub.Url(SharedProfileServerStub.BasePath));
         var factory = Get<IAdminProviderFactory>(sp);
-        var provider = factory.CreateProvider(new AdminServer { Type = ServerType.SharedProfile, BaseUrl = "http://127.0.0.1:1" });
-        Assert.IsType<SharedProfileAdminProvider>(factory.CreateProvider(new AdminServer { Type = ServerType.DataServer }));
+        var profiles = factory.CreateProvider(new AdminServer { Type = ServerType.SharedProfile, BaseUrl = stub.Url(SharedProfileServerStub.BasePath) });
+        var data = factory.CreateProvider(new AdminServer { Type = ServerType.DataServer, BaseUrl = stub.Url(DataServerStub.BasePath) });
+        Assert.IsType<SharedProfileAdminProvider>(data);
 
-        var page = await provider.GetUsersAsync(new UserQuery { Search = "DEMO-", SortBy = "userId", PageSize = 2, Page = 1 });
-        Assert.Equal(5, page.TotalCount);
-        Assert.Equal(["demo-guest", "demo-multi"], page.Items.Select(u => u.Id));
+        foreach (var id in new[] { "zed-b", "zed-a", "zed-c", "other" })
+        {
+            var user = new AdminUser { Id = id, DisplayName = id.ToUpperInvariant() };
+            user.SetAttribute("timezone", "UTC");
+            await profiles.CreateUserAsync(user);
+        }
+        var page = await data.GetUsersAsync(new UserQuery { Search = "ZED", SortBy = "userId", SortDescending = true, PageSize = 2, Page = 1 });
+        Assert.Equal(3, page.TotalCount);
+        Assert.Equal(["zed-a"], page.Items.Select(u => u.Id));
 
-        var user = new AdminUser { Id = "zed", DisplayName = "Zed" };
-        user.SetAttribute("timezone", "Europe/Paris");
-        await provider.CreateUserAsync(user);
-        user.DisplayName = "Zed Z";
-        await provider.UpdateUserAsync("zed", user);
-        var read = (await provider.GetUserAsync("zed"))!;
-        Assert.Equal(("Zed Z", "Europe/Paris"), (read.DisplayName, read.GetAttribute("timezone")));
-        await provider.DeleteUserAsync("zed");
-        Assert.Null(await provider.GetUserAsync("zed"));
-        await Assert.ThrowsAsync<AdminProviderException>(() => provider.ResetPasswordAsync("demo-dev", "x"));
+        var read = (await profiles.GetUserAsync("zed-b"))!;
+        read.DisplayName = "Zed B";
+        await profiles.UpdateUserAsync("zed-b", read);
+        read = (await data.GetUserAsync("zed-b"))!;
+        Assert.Equal(("Zed B", "UTC"), (read.DisplayName, read.GetAttribute("timezone")));
+        await profiles.DeleteUserAsync("zed-b");
+        Assert.Null(await profiles.GetUserAsync("zed-b"));
+        await Assert.ThrowsAsync<AdminProviderException>(() => profiles.ResetPasswordAsync("zed-a", "x"));
 
+        using var plain = Build(new BrowserJSRuntime());
+        Assert.Throws<InvalidOperationException>(() => Get<IAdminProviderFactory>(plain).CreateProvider(new AdminServer { Type = ServerType.SharedProfile }));
         Assert.False(factory.IsProviderAvailable((ServerType)42));
         Assert.Throws<NotSupportedException>(() => factory.CreateProvider(new AdminServer { Type = (ServerType)42 }));
         Assert.Throws<ArgumentException>(() => factory.GetKeycloakProvider(new AdminServer { Type = ServerType.Mock }));
@@ -312,7 +328,7 @@ public class AdminConsoleTests
     public async Task Connection_tests_succeed_against_the_stand_in_and_explain_each_failure()
     {
         await using var stub = await StubServer.StartAsync();
-        using var sp = Build(new BrowserJSRuntime(), sharedProfiles: true);
+        using var sp = Build(new BrowserJSRuntime(), sharedProfileApi: stub.Url(SharedProfileServerStub.BasePath));
         var tester = Get<ServerConnectionTester>(sp);
         var registry = Get<IServerRegistry>(sp);
         var closed = ClosedPortUrl();
@@ -323,7 +339,9 @@ public class AdminConsoleTests
         Assert.True(kc.Success, kc.ErrorMessage);
         Assert.Equal("brinorex", kc.Info!["realm"]);
         Assert.Equal(1, (await tester.TestConnectionAsync(App(stub.Url(BrinoRexAppServerStub.BasePath)))).Info!["userCount"]);
-        Assert.Equal(5, (await tester.TestConnectionAsync(new AdminServer { Type = ServerType.SharedProfile, BaseUrl = "http://127.0.0.1:1" })).Info!["profileCount"]);
+        var sharedProfiles = new AdminServer { Type = ServerType.SharedProfile, BaseUrl = stub.Url(SharedProfileServerStub.BasePath) };
+        await Get<ISharedProfileAdminService>(sp).UpdateProfileAsync("zed", new SharedProfile { DisplayName = "Zed" });
+        Assert.Equal(1, (await tester.TestConnectionAsync(sharedProfiles)).Info!["profileCount"]);
 
         async Task<string?> Fails(AdminServer server)
         {
@@ -351,6 +369,7 @@ public class AdminConsoleTests
         Assert.NotNull((await registry.GetServerAsync(saved.Id)).LastConnectedAt);
         Assert.True((await registry.TestConnectionAsync(Keycloak(stub, "nowhere"))).Success); // the admin API answers
         Assert.True((await registry.TestConnectionAsync(App(stub.Url(BrinoRexAppServerStub.BasePath)))).Success);
+        Assert.True((await registry.TestConnectionAsync(sharedProfiles)).Success);
 
         async Task<string?> RegistryFails(AdminServer server)
         {
