@@ -42,6 +42,8 @@ public sealed class StubServer : IAsyncDisposable
         DataServerStub.Map(app.MapGroup(DataServerStub.BasePath));
         SharedProfileServerStub.Map(app.MapGroup(SharedProfileServerStub.BasePath));
         TenantServerStub.Map(app.MapGroup(TenantServerStub.BasePath));
+        KeycloakStub.Map(app.MapGroup(KeycloakStub.BasePath));
+        BrinoRexAppServerStub.Map(app.MapGroup(BrinoRexAppServerStub.BasePath));
 
         await app.StartAsync();
 

@@ -1,11 +1,16 @@
+using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json.Nodes;
 using BrinoRex.Core.Identity;
 using BrinoRex.Identity.Admin;
 using BrinoRex.Identity.Admin.Models;
+using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
 using BrinoRex.Identity.Mock;
+using BrinoRex.Stubs.Browser;
 using BrinoRex.Stubs.Servers;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 
 namespace BrinoRex.Identity.Tests;
 
@@ -122,5 +127,118 @@ public class AdminDataServerTests
         Assert.True(anonymous.HasAuthorizationError);
         await Assert.ThrowsAsync<HttpRequestException>(() => admin.DeleteManagedTableAsync(url, "crm", "none"));
         Assert.False(admin.HasAuthorizationError);
+    }
+
+    /// <summary>
+    /// A host with the browser stand-in, an HttpClient, the Mock identity and the admin services <paramref name="register"/> adds.
+    /// </summary>
+    private static ServiceProvider AdminHost(Func<IServiceCollection, IServiceCollection> register) =>
+        register(new ServiceCollection().AddSingleton<IJSRuntime>(new BrowserJSRuntime()).AddSingleton(new HttpClient())
+            .AddBrinoRexIdentityMock(o => o.SimulateLatency = false)).BuildServiceProvider();
+
+    [Fact]
+    public async Task Admin_registration_lists_selects_provides_and_tests_the_configured_and_demo_servers()
+    {
+        await using var server = await StubServer.StartAsync();
+        using var sp = AdminHost(s => s.AddBrinoRexIdentityAdmin(o =>
+        {
+            o.AddDataServer("Data", server.Url(DataServerStub.BasePath));
+            o.AddDemoServers = true;
+            o.DemoKeycloakUrl = server.Url(KeycloakStub.BasePath);
+            o.DemoSharedProfileUrl = server.Url(SharedProfileServerStub.BasePath);
+        }));
+        using var scope = sp.CreateScope();
+        var s = scope.ServiceProvider;
+
+        var servers = await s.GetRequiredService<IServerRegistry>().GetAllServersAsync();
+        Assert.Equal([ServerType.DataServer, ServerType.Keycloak, ServerType.SharedProfile], servers.Select(x => x.Type));
+        var context = s.GetRequiredService<AdminContextService>();
+        await context.InitializeAsync();
+        Assert.Equal((servers[1].Id, "brinorex"), (context.CurrentServer!.Id, context.CurrentRealm));
+        var factory = s.GetRequiredService<IAdminProviderFactory>();
+        var tester = s.GetRequiredService<ServerConnectionTester>();
+        foreach (var configured in servers)
+        {
+            await context.SelectServerAsync(configured);
+            Assert.Same(configured, factory.CreateProvider(context.CurrentServer!).Server);
+            Assert.True((await tester.TestConnectionAsync(context.CurrentServer!)).Success, configured.Name);
+        }
+
+        await s.GetRequiredService<MockIdentityService>().LoginAsAsync("demo-admin");
+        Assert.Single(await s.GetRequiredService<IDataServerAdminService>().GetNamespacesAsync(servers[0].BaseUrl));
+        Assert.Same(s.GetRequiredService<BrinoRexClientProvisioner>(), s.GetRequiredService<IBrinoRexClientProvisioner>());
+        Assert.Same(s.GetRequiredService<BrinoRexClientProvisioner>(), s.GetRequiredService<IBrinoRexNativeClientRedirectRepairService>());
+
+        using var demo = AdminHost(s => s.AddBrinoRexIdentityAdminWithDemo());
+        var demoServers = await demo.CreateScope().ServiceProvider.GetRequiredService<IServerRegistry>().GetAllServersAsync();
+        Assert.Equal([ServerType.Keycloak, ServerType.SharedProfile], demoServers.Select(x => x.Type));
+        Assert.Equal(("brinorex", "admin", "master"), (demoServers[0].DefaultRealm, demoServers[0].Auth.Username, demoServers[0].Auth.Realm));
+    }
+
+    /// <summary>
+    /// Sends a Keycloak admin request as the master realm's administrator, the way an operator's script would.
+    /// </summary>
+    private static async Task<JsonNode?> KeycloakAdmin(StubServer server, HttpMethod method, string path, object? body = null)
+    {
+        using var http = new HttpClient();
+        var baseUrl = server.Url(KeycloakStub.BasePath).TrimEnd('/');
+        var token = await http.PostAsync($"{baseUrl}/realms/master/protocol/openid-connect/token", new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["grant_type"] = "password", ["client_id"] = "admin-cli",
+                ["username"] = KeycloakStub.AdminUsername, ["password"] = KeycloakStub.AdminPassword }));
+        using var request = new HttpRequestMessage(method, $"{baseUrl}/admin/realms/{path}")
+        {
+            Content = body == null ? null : JsonContent.Create(body)
+        };
+        request.Headers.Authorization = new("Bearer", (string?)JsonNode.Parse(await token.Content.ReadAsStringAsync())!["access_token"]);
+        var response = await http.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        var text = await response.Content.ReadAsStringAsync();
+        return text.Length == 0 ? null : JsonNode.Parse(text);
+    }
+
+    [Fact]
+    public async Task Client_provisioning_creates_updates_and_repairs_clients_in_the_selected_keycloak_realm()
+    {
+        await using var server = await StubServer.StartAsync();
+        var keycloakUrl = server.Url(KeycloakStub.BasePath);
+        using var sp = AdminHost(s => s.AddBrinoRexIdentityAdmin(o => o
+            .AddDataServer("Data", server.Url(DataServerStub.BasePath), isDefault: true)
+            .AddKeycloakServer("Keycloak", keycloakUrl, "brinorex", false, KeycloakStub.AdminUsername, KeycloakStub.AdminPassword)));
+        var s = sp.CreateScope().ServiceProvider;
+        var provisioner = s.GetRequiredService<IBrinoRexClientProvisioner>();
+
+        // The selection is the data server: the registry's Keycloak server and its default realm serve.
+        var web = await provisioner.ProvisionAsync(new("portal", BrinoRexClientAppType.Web, "https://portal.example/"));
+        Assert.Equal((true, "brinorex", "https://portal.example/authentication/login-callback"), (web.Created, web.Realm, web.RedirectUris.Single()));
+        var native = new BrinoRexClientProvisioningRequest("desk", BrinoRexClientAppType.Native);
+        Assert.True((await provisioner.ProvisionAsync(native)).Created);
+        Assert.False((await provisioner.ProvisionAsync(native)).Created);
+        var portal = (await KeycloakAdmin(server, HttpMethod.Get, "brinorex/clients?clientId=portal"))!.AsArray().Single()!;
+        Assert.Equal(("https://portal.example", "https://portal.example/authentication/logout-callback"),
+            ((string?)portal["webOrigins"]![0], (string?)portal["attributes"]!["post.logout.redirect.uris"]));
+
+        // A native client with a stale redirect is repaired; a web client and a right native client are left alone.
+        await KeycloakAdmin(server, HttpMethod.Post, "brinorex/clients", new
+        {
+            clientId = "legacy", publicClient = true, redirectUris = new[] { "brinorex://callback" },
+            attributes = new Dictionary<string, string> { ["brinorex.app.type"] = "Native", ["owner"] = "ops" }
+        });
+        var repair = s.GetRequiredService<IBrinoRexNativeClientRedirectRepairService>();
+        var repaired = await repair.RepairNativeClientRedirectsAsync();
+        Assert.Equal(("brinorex", "legacy"), (repaired.Realm, repaired.RepairedClientIds.Single()));
+        var legacy = (await KeycloakAdmin(server, HttpMethod.Get, "brinorex/clients?clientId=legacy"))!.AsArray().Single()!;
+        Assert.Equal(repaired.RedirectUris, legacy["redirectUris"]!.AsArray().Select(u => (string)u!));
+        Assert.Equal("ops", (string?)legacy["attributes"]!["owner"]);
+        Assert.Empty((await repair.RepairNativeClientRedirectsAsync()).RepairedClientIds);
+
+        // Selecting the Keycloak server and another realm moves provisioning there.
+        var context = s.GetRequiredService<AdminContextService>();
+        await context.SelectServerAsync((await s.GetRequiredService<IServerRegistry>().GetAllServersAsync())[1]);
+        await context.SelectRealmAsync("master");
+        Assert.Equal(("master", true), await provisioner.ProvisionAsync(native) is var m ? (m.Realm, m.Created) : default);
+
+        using var none = AdminHost(s => s.AddBrinoRexIdentityAdmin(o => o.AddDataServer("Data", server.Url(DataServerStub.BasePath))));
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            none.CreateScope().ServiceProvider.GetRequiredService<IBrinoRexClientProvisioner>().ProvisionAsync(native));
     }
 }
