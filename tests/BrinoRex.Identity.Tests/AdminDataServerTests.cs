@@ -213,6 +213,7 @@ public class AdminDataServerTests
         var native = new BrinoRexClientProvisioningRequest("desk", BrinoRexClientAppType.Native);
         Assert.True((await provisioner.ProvisionAsync(native)).Created);
         Assert.False((await provisioner.ProvisionAsync(native)).Created);
+        Assert.Single((await KeycloakAdmin(server, HttpMethod.Get, "brinorex/clients?clientId=desk"))!.AsArray());
         var portal = (await KeycloakAdmin(server, HttpMethod.Get, "brinorex/clients?clientId=portal"))!.AsArray().Single()!;
         Assert.Equal(("https://portal.example", "https://portal.example/authentication/logout-callback"),
             ((string?)portal["webOrigins"]![0], (string?)portal["attributes"]!["post.logout.redirect.uris"]));
@@ -235,7 +236,8 @@ public class AdminDataServerTests
         var context = s.GetRequiredService<AdminContextService>();
         await context.SelectServerAsync((await s.GetRequiredService<IServerRegistry>().GetAllServersAsync())[1]);
         await context.SelectRealmAsync("master");
-        Assert.Equal(("master", true), await provisioner.ProvisionAsync(native) is var m ? (m.Realm, m.Created) : default);
+        var inMaster = await provisioner.ProvisionAsync(native);
+        Assert.Equal(("master", true), (inMaster.Realm, inMaster.Created));
 
         using var none = AdminHost(s => s.AddBrinoRexIdentityAdmin(o => o.AddDataServer("Data", server.Url(DataServerStub.BasePath))));
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
