@@ -1,6 +1,8 @@
 // Stand-in for a Keycloak server: per realm its token endpoint (password and client_credentials grants) and
 // discovery document, /admin/serverinfo, and the admin REST routes KeycloakAdminProvider calls (users, realm
-// roles, groups, role mappings, group members). Data lives in memory, one Realm object per realm.
+// roles, groups, role mappings, group members) and BrinoRexClientProvisioner calls (clients: list, create,
+// update). Data lives in memory, one Realm object per realm.
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -82,9 +84,11 @@ public static class KeycloakStub
         public HashSet<string> RoleIds { get; } = new();
     }
 
-    /// <summary>A client (Secret null for a public client).</summary>
+    /// <summary>A client (Secret null for a public client); Representation keeps the rest of what the admin API set.</summary>
     public sealed class Client
     {
+        public string Id { get; } = Guid.NewGuid().ToString();
+        public JsonObject Representation { get; set; } = new();
         public string ClientId { get; set; } = "";
         public string? Secret { get; set; }
     }
@@ -156,6 +160,7 @@ public static class KeycloakStub
         MapUsers(realmAdmin, realms);
         MapRoles(realmAdmin, realms);
         MapGroups(realmAdmin, realms);
+        MapClients(realmAdmin, realms);
     }
 
     private static object UserJson(User u) => new
@@ -362,5 +367,41 @@ public static class KeycloakStub
                 : Results.NotFound());
 
         MapRoleMappings(admin, "/groups/{id}", realms, (r, id) => r.Groups.GetValueOrDefault(id)?.RoleIds);
+    }
+
+    private static JsonObject ClientJson(Client c)
+    {
+        var json = (JsonObject)c.Representation.DeepClone();
+        json["id"] = c.Id;
+        json["clientId"] = c.ClientId;
+        return json;
+    }
+
+    private static void MapClients(RouteGroupBuilder admin, Dictionary<string, Realm> realms)
+    {
+        admin.MapGet("/clients", (string realm, string? clientId) => Results.Json(realms[realm].Clients.Values
+            .Where(c => clientId == null || c.ClientId == clientId).Select(ClientJson)));
+        admin.MapPost("/clients", (string realm, JsonObject input, HttpRequest request) =>
+        {
+            var r = realms[realm];
+            var clientId = (string?)input["clientId"];
+            if (string.IsNullOrEmpty(clientId)) return Results.BadRequest(new { errorMessage = "Client id is missing" });
+            if (r.Clients.ContainsKey(clientId))
+                return Results.Conflict(new { errorMessage = $"Client {clientId} already exists" });
+            var client = new Client { ClientId = clientId, Representation = input };
+            r.Clients[clientId] = client;
+            return Created(request, client.Id);
+        });
+        admin.MapPut("/clients/{id}", (string realm, string id, JsonObject input) =>
+        {
+            var r = realms[realm];
+            var client = r.Clients.Values.FirstOrDefault(c => c.Id == id);
+            if (client == null) return Results.NotFound(new { error = "Could not find client" });
+            r.Clients.Remove(client.ClientId);
+            client.ClientId = (string?)input["clientId"] ?? client.ClientId;
+            client.Representation = input;
+            r.Clients[client.ClientId] = client;
+            return Results.NoContent();
+        });
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for the BrinoRex shared-profile server: the profiles users share across applications, kept in memory.
+// Stand-in for the BrinoRex shared-profile server: the profiles users share across applications, kept in memory,
+// and their lookup by user ids.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -15,6 +16,8 @@ public static class SharedProfileServerStub
     /// Base path of the shared-profile server on the stand-in.
     /// </summary>
     public const string BasePath = "/api/shared-profiles";
+
+    private sealed record LookupRequest(List<string> UserIds);
 
     private static readonly string[] Properties = ["displayName", "avatarUrl", "preferredLanguage", "themePreference", "timezone"];
 
@@ -62,6 +65,13 @@ public static class SharedProfileServerStub
                 stored["updatedAt"] = DateTimeOffset.UtcNow;
                 return Results.Json(stored);
             }
+        });
+
+        // The stored profiles of the given user ids (the data server admin's lookup).
+        shared.MapPost("/lookup", (LookupRequest request) =>
+        {
+            lock (profiles)
+                return Results.Json(request.UserIds.Distinct().Where(profiles.ContainsKey).Select(id => profiles[id]).ToList());
         });
         shared.MapDelete("/{userId}", (string userId) =>
         {
