@@ -15,9 +15,9 @@ namespace BrinoRex.Identity.Tests;
 
 public class AdminConsoleTests
 {
-    // Wires the admin services as AddBrinoRexIdentityAdmin does (that method is not in the build yet).
-    // With sharedProfileApi, AddBrinoRexIdentity registers the shared-profile admin service over that API.
-    private static ServiceProvider Build(IJSRuntime js, List<AdminServer>? preconfigured = null, string? sharedProfileApi = null)
+    // The admin services as AddBrinoRexIdentityAdmin registers them. With sharedProfileApi, AddBrinoRexIdentity
+    // registers the shared-profile admin service over that API.
+    private static ServiceProvider Build(IJSRuntime js, Action<IdentityAdminOptions>? configure = null, string? sharedProfileApi = null)
     {
         var services = new ServiceCollection().AddSingleton(js).AddSingleton(new HttpClient())
             .AddSingleton<NavigationManager>(new BrowserNavigationManager("https://admin.test/", "https://admin.test/"));
@@ -27,13 +27,7 @@ public class AdminConsoleTests
                 o.Mode = AuthenticationMode.Mock;
                 o.SharedProfile = new SharedProfileOptions { Enabled = true, EnableAdmin = true, ApiEndpoint = sharedProfileApi };
             });
-        services.AddScoped<IAdminConfigStorage>(sp => new BrowserAdminConfigStorage(sp.GetRequiredService<IJSRuntime>(), preconfigured ?? []));
-        services.AddScoped<IServerConfigStorage>(sp => new BrowserServerConfigStorage(sp.GetRequiredService<IJSRuntime>()));
-        services.AddScoped<IServerRegistry>(sp => new ServerRegistry(sp.GetRequiredService<IAdminConfigStorage>(), sp.GetRequiredService<HttpClient>()));
-        services.AddScoped<AdminContextService>();
-        services.AddScoped<IAdminProviderFactory>(sp => new AdminProviderFactory(sp, sp.GetRequiredService<HttpClient>()));
-        services.AddScoped(sp => new ServerConnectionTester(sp.GetRequiredService<IAdminProviderFactory>()));
-        return services.BuildServiceProvider();
+        return services.AddBrinoRexIdentityAdmin(configure).BuildServiceProvider();
     }
 
     private static T Get<T>(ServiceProvider sp) where T : notnull => sp.CreateScope().ServiceProvider.GetRequiredService<T>();
@@ -65,25 +59,25 @@ public class AdminConsoleTests
     public async Task Preconfigured_servers_are_seeded_into_browser_storage_and_follow_later_configuration()
     {
         var js = new BrowserJSRuntime();
-        // The list IdentityAdminOptions' AddKeycloakServer/AddSharedProfileServer/AddBrinoRexAppServer/AddMockServer/AddDataServer build
-        List<AdminServer> Configured(string keycloakUrl, bool withMock) =>
-        [
-            new() { Id = "keycloak-1", Name = "KC", Type = ServerType.Keycloak, BaseUrl = keycloakUrl, DefaultRealm = "brinorex",
-                Auth = new AuthConfig { Method = AuthMethod.Password, Username = "admin", Password = "admin", Realm = "master" } },
-            new() { Id = "sharedprofile-2", Name = "Profiles", Type = ServerType.SharedProfile, BaseUrl = "http://127.0.0.1:1/api/profiles" },
-            new() { Id = "nextuiapp-3", Name = "App", Type = ServerType.BrinoRexApp, BaseUrl = "http://127.0.0.1:1/app", IsDefault = true },
-            new() { Id = "dataserver-4", Name = "Data", Type = ServerType.DataServer, BaseUrl = "http://127.0.0.1:1/data" },
-            .. withMock ? new List<AdminServer> { new() { Id = "mock-5", Name = "Mock", Type = ServerType.Mock, BaseUrl = "mock://localhost" } } : [],
-        ];
+        Action<IdentityAdminOptions> Configured(string keycloakUrl, bool withMock) => o =>
+        {
+            o.AddKeycloakServer("KC", keycloakUrl, "brinorex", adminUsername: "admin", adminPassword: "admin")
+                .AddSharedProfileServer("Profiles", "http://127.0.0.1:1/api/profiles")
+                .AddBrinoRexAppServer("App", "http://127.0.0.1:1/app", isDefault: true)
+                .AddDataServer("Data", "http://127.0.0.1:1/data");
+            if (withMock) o.AddMockServer("Mock");
+        };
 
-        var first = new BrowserAdminConfigStorage(js, Configured("http://127.0.0.1:1/kc", true));
+        using var firstStart = Build(js, Configured("http://127.0.0.1:1/kc", true));
+        var first = Get<IAdminConfigStorage>(firstStart);
         Assert.Equal(["keycloak-1", "sharedprofile-2", "nextuiapp-3", "dataserver-4", "mock-5"], (await first.GetServersAsync()).Select(s => s.Id));
         Assert.Equal("nextuiapp-3", (await first.GetDefaultServerAsync())!.Id);
         await first.SaveServerAsync(new AdminServer { Id = "mine", Name = "Added by hand", BaseUrl = "http://127.0.0.1:2" });
         await first.SetDefaultServerAsync("mine");
 
         // Next start: the Keycloak URL changed and the mock server is gone from the configuration.
-        var next = new BrowserAdminConfigStorage(js, Configured("http://127.0.0.1:9/kc", false));
+        using var nextStart = Build(js, Configured("http://127.0.0.1:9/kc", false));
+        var next = Get<IAdminConfigStorage>(nextStart);
         var servers = await next.GetServersAsync();
         Assert.Equal(["keycloak-1", "sharedprofile-2", "nextuiapp-3", "dataserver-4", "mine"], servers.Select(s => s.Id));
         Assert.Equal("http://127.0.0.1:9/kc", servers[0].BaseUrl);
