@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.JSInterop;
 
 namespace BrinoRex.Identity.Tests;
@@ -125,6 +126,25 @@ public class OidcRemoteServicesTests
             Assert.False(await authorization.AuthorizeAsync(user, new Tenant(), "delete"), model.ToString());
             Assert.Equal(model != PermissionModel.RBAC, services.GetService<IBrinoRexAuthorizationService>() != null);
         }
+    }
+
+    [Fact]
+    public void OpenIdConnect_options_reach_the_sign_in_library()
+    {
+        var (services, _) = Host(o =>
+        {
+            o.UseAuth0("tenant.auth0.test", "spa", "https://api.test");
+            o.OpenIdConnect!.CallbackPath = "/signin/done";
+            o.OpenIdConnect.PostLogoutRedirectUri = "https://app.test/bye";
+        });
+        var library = services.GetRequiredService<IOptionsSnapshot<RemoteAuthenticationOptions<OidcProviderOptions>>>().Value;
+        Assert.Equal(("https://tenant.auth0.test", "spa", "code"),
+            (library.ProviderOptions.Authority, library.ProviderOptions.ClientId, library.ProviderOptions.ResponseType));
+        Assert.Equal(["openid", "profile", "email"], library.ProviderOptions.DefaultScopes);
+        Assert.Equal("https://app.test/bye", library.ProviderOptions.PostLogoutRedirectUri);
+        Assert.Equal("https://api.test", library.ProviderOptions.AdditionalProviderParameters["audience"]);
+        Assert.Equal(("/signin/done", "/authentication/logout-callback"),
+            (library.AuthenticationPaths.LogInCallbackPath, library.AuthenticationPaths.LogOutCallbackPath));
     }
 
     [Fact]

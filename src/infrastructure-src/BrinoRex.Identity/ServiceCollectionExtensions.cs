@@ -231,6 +231,8 @@ public static class ServiceCollectionExtensions
             opts.ProviderOptions.Authority = oidc.Authority;
             opts.ProviderOptions.ClientId = oidc.ClientId;
             opts.ProviderOptions.ResponseType = oidc.ResponseType;
+            opts.AuthenticationPaths.LogInCallbackPath = oidc.CallbackPath;
+            opts.AuthenticationPaths.LogOutCallbackPath = oidc.SignedOutCallbackPath;
             opts.ProviderOptions.DefaultScopes.Clear();
             foreach (var scope in oidc.Scopes)
             {
