@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using BrinoRex.Identity.Admin.Models;
+using BrinoRex.Identity.Admin.Providers;
 
 namespace BrinoRex.Identity.Admin.Services;
 
@@ -24,12 +25,15 @@ public class BrinoRexClientProvisioner : IBrinoRexClientProvisioner, IBrinoRexNa
     private readonly HttpClient _httpClient;
     private readonly AdminContextService _context;
     private readonly IServerRegistry _serverRegistry;
+    private readonly IAdminProviderFactory _providerFactory;
 
-    public BrinoRexClientProvisioner(HttpClient httpClient, AdminContextService context, IServerRegistry serverRegistry)
+    public BrinoRexClientProvisioner(
+        HttpClient httpClient, AdminContextService context, IServerRegistry serverRegistry, IAdminProviderFactory providerFactory)
     {
         _httpClient = httpClient;
         _context = context;
         _serverRegistry = serverRegistry;
+        _providerFactory = providerFactory;
     }
 
     /// <summary>
@@ -40,12 +44,12 @@ public class BrinoRexClientProvisioner : IBrinoRexClientProvisioner, IBrinoRexNa
         CancellationToken cancellationToken = default)
     {
         var (server, realm) = await GetKeycloakAsync();
-        var token = await GetTokenAsync(server, cancellationToken);
+        var token = await GetTokenAsync(server);
 
         var oidc = new OpenIdConnectOptions();
         var appUrl = request.AppUrl?.TrimEnd('/');
-        var redirectUris = request.AppType == BrinoRexClientAppType.Native
-            ? NativeRedirectUris
+        List<string> redirectUris = request.AppType == BrinoRexClientAppType.Native
+            ? [.. NativeRedirectUris]
             : [appUrl + oidc.CallbackPath];
         var attributes = new JsonObject { [AppTypeAttribute] = request.AppType.ToString() };
         var client = new JsonObject
@@ -92,7 +96,7 @@ public class BrinoRexClientProvisioner : IBrinoRexClientProvisioner, IBrinoRexNa
         CancellationToken cancellationToken = default)
     {
         var (server, realm) = await GetKeycloakAsync();
-        var token = await GetTokenAsync(server, cancellationToken);
+        var token = await GetTokenAsync(server);
         var repaired = new List<string>();
 
         foreach (var client in await GetClientsAsync(server, realm, token, null, cancellationToken))
@@ -109,7 +113,7 @@ public class BrinoRexClientProvisioner : IBrinoRexClientProvisioner, IBrinoRexNa
             repaired.Add((string)client["clientId"]!);
         }
 
-        return new BrinoRexNativeClientRedirectRepairResult(realm, repaired, NativeRedirectUris);
+        return new BrinoRexNativeClientRedirectRepairResult(realm, repaired, [.. NativeRedirectUris]);
     }
 
     /// <summary>
@@ -130,28 +134,10 @@ public class BrinoRexClientProvisioner : IBrinoRexClientProvisioner, IBrinoRexNa
     }
 
     /// <summary>
-    /// The admin token: the configured bearer token, or one from a password grant in the server's auth realm.
+    /// The admin token, signed in as the server's Keycloak provider signs in.
     /// </summary>
-    private async Task<string?> GetTokenAsync(AdminServer server, CancellationToken cancellationToken)
-    {
-        if (server.Auth.Method == AuthMethod.Bearer)
-        {
-            return server.Auth.Token;
-        }
-
-        var form = new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["grant_type"] = "password",
-            ["client_id"] = server.Auth.ClientId ?? "admin-cli",
-            ["username"] = server.Auth.Username ?? "",
-            ["password"] = server.Auth.Password ?? ""
-        });
-        var tokenUrl = $"{server.BaseUrl.TrimEnd('/')}/realms/{server.Auth.Realm ?? "master"}/protocol/openid-connect/token";
-        using var response = await _httpClient.PostAsync(tokenUrl, form, cancellationToken);
-        response.EnsureSuccessStatusCode();
-        var tokenResponse = await response.Content.ReadFromJsonAsync<JsonObject>(cancellationToken);
-        return (string?)tokenResponse?["access_token"];
-    }
+    private Task<string?> GetTokenAsync(AdminServer server) =>
+        _providerFactory.GetKeycloakProvider(server).GetAccessTokenAsync();
 
     private async Task<List<JsonObject>> GetClientsAsync(
         AdminServer server, string realm, string? token, string? clientId, CancellationToken cancellationToken)

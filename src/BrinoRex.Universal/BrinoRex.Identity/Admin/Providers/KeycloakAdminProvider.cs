@@ -220,7 +220,10 @@ public class KeycloakAdminProvider : IAdminProvider
         return response;
     }
 
-    private async Task<string?> GetAccessTokenAsync()
+    /// <summary>
+    /// The admin token for <see cref="AdminServer.Auth"/>; also used by BrinoRexClientProvisioner.
+    /// </summary>
+    internal async Task<string?> GetAccessTokenAsync()
     {
         var auth = _server.Auth;
         if (auth.Method == AuthMethod.Bearer)
