@@ -32,7 +32,6 @@ public static class BrinoRexAppServerStub
         public Dictionary<string, string> Attributes { get; set; } = new();
         public List<string> RoleIds { get; set; } = new();
         public string? Password { get; set; }
-        public bool PasswordTemporary { get; set; }
     }
 
     private sealed class Role
@@ -50,8 +49,8 @@ public static class BrinoRexAppServerStub
     internal sealed record UserInput(string? Username, string? Email, string? FirstName, string? LastName, string? DisplayName,
         string? AvatarUrl, bool? Enabled, List<string>? Roles, Dictionary<string, string>? Attributes);
     internal sealed record RoleInput(string? Name, string? DisplayName, string? Description, List<string>? Permissions);
-    internal sealed record RolesInput(List<string>? RoleIds, List<string>? RoleNames);
-    internal sealed record PasswordInput(string? Password, bool Temporary);
+    internal sealed record RolesInput(List<string>? RoleIds);
+    internal sealed record PasswordInput(string? Password);
 
     private static IResult Error(int status, string code, string message) =>
         Results.Json(new { code, message }, statusCode: status);
@@ -137,7 +136,6 @@ public static class BrinoRexAppServerStub
             if (users.FirstOrDefault(u => u.Id == id) is not { } user) return UserNotFound(id);
             if (string.IsNullOrEmpty(input.Password)) return Error(400, "INVALID_REQUEST", "Password is required");
             user.Password = input.Password;
-            user.PasswordTemporary = input.Temporary;
             return Results.NoContent();
         });
         admin.MapGet("/users/{id}/roles", (string id) =>
@@ -145,8 +143,7 @@ public static class BrinoRexAppServerStub
         admin.MapPut("/users/{id}/roles", (string id, RolesInput input) =>
         {
             if (users.FirstOrDefault(u => u.Id == id) is not { } user) return UserNotFound(id);
-            var wanted = (input.RoleIds ?? []).Select(rid => roles.FirstOrDefault(r => r.Id == rid))
-                .Concat((input.RoleNames ?? []).Select(name => roles.FirstOrDefault(r => r.Name == name))).ToList();
+            var wanted = (input.RoleIds ?? []).Select(rid => roles.FirstOrDefault(r => r.Id == rid)).ToList();
             if (wanted.Contains(null)) return Error(404, "ROLE_NOT_FOUND", "A role was not found");
             user.RoleIds = wanted.Select(r => r!.Id).Distinct().ToList();
             return Results.Json(UserRolesJson(user));

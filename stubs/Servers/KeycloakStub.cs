@@ -61,7 +61,6 @@ public static class KeycloakStub
         public long CreatedTimestamp { get; } = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         public Dictionary<string, List<string>> Attributes { get; set; } = new();
         public string? Password { get; set; }
-        public bool PasswordTemporary { get; set; }
         public HashSet<string> RoleIds { get; } = new();
         public HashSet<string> GroupIds { get; } = new();
     }
@@ -97,7 +96,7 @@ public static class KeycloakStub
         bool? Enabled, bool? EmailVerified, Dictionary<string, List<string>>? Attributes);
     internal sealed record RoleInput(string? Id, string? Name, string? Description);
     internal sealed record GroupInput(string? Name, Dictionary<string, List<string>>? Attributes);
-    internal sealed record CredentialInput(string? Type, string? Value, bool Temporary);
+    internal sealed record CredentialInput(string? Type, string? Value);
 
     /// <summary>
     /// Maps the Keycloak endpoints onto <paramref name="keycloak"/>.
@@ -119,9 +118,6 @@ public static class KeycloakStub
             return Results.Json(new Dictionary<string, object>
             {
                 ["issuer"] = issuer,
-                ["authorization_endpoint"] = $"{issuer}/protocol/openid-connect/auth",
-                ["token_endpoint"] = $"{issuer}/protocol/openid-connect/token",
-                ["grant_types_supported"] = new[] { "password", "client_credentials" },
             });
         });
 
@@ -165,8 +161,7 @@ public static class KeycloakStub
 
     private static object UserJson(User u) => new
     {
-        u.Id, u.Username, u.Email, u.FirstName, u.LastName, u.Enabled, u.EmailVerified, u.CreatedTimestamp, u.Attributes,
-        RequiredActions = u.PasswordTemporary ? new[] { "UPDATE_PASSWORD" } : []
+        u.Id, u.Username, u.Email, u.FirstName, u.LastName, u.Enabled, u.EmailVerified, u.CreatedTimestamp, u.Attributes
     };
 
     private static object RoleJson(Role r) => new { r.Id, r.Name, r.Description };
@@ -227,7 +222,6 @@ public static class KeycloakStub
             if (credential.Type != "password" || string.IsNullOrEmpty(credential.Value))
                 return Results.BadRequest(new { error = "invalid credential" });
             u.Password = credential.Value;
-            u.PasswordTemporary = credential.Temporary;
             return Results.NoContent();
         });
 

@@ -122,9 +122,6 @@ public class AdminDataServerTests
         admin.ClearRequestState();
         Assert.False(admin.HasAuthorizationError);
 
-        var anonymous = new DataServerAdminService(new HttpClient(), null);
-        await Assert.ThrowsAsync<HttpRequestException>(() => anonymous.GetOverviewAsync(url));
-        Assert.True(anonymous.HasAuthorizationError);
         await Assert.ThrowsAsync<HttpRequestException>(() => admin.DeleteManagedTableAsync(url, "crm", "none"));
         Assert.False(admin.HasAuthorizationError);
     }

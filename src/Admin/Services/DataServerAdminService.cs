@@ -17,7 +17,7 @@ public class DataServerAdminService : IDataServerAdminService
     private readonly IIdentityService? _identityService;
     private readonly JsonSerializerOptions _jsonOptions = new(JsonSerializerDefaults.Web);
 
-    public DataServerAdminService(HttpClient httpClient, IIdentityService? identityService = null)
+    public DataServerAdminService(HttpClient httpClient, IIdentityService? identityService)
     {
         _httpClient = httpClient;
         _identityService = identityService;
