@@ -56,6 +56,7 @@ public class OidcRemoteServicesTests
     private static Action<IdentityOptions> Servers(StubServer server, Action<IdentityOptions>? more = null) => o =>
     {
         o.ProfileApiEndpoint = server.Url(ProfileServerStub.BasePath);
+        o.Preferences = new Preferences.PreferencesOptions { ApiEndpoint = server.Url(ProfileServerStub.BasePath) };
         o.SharedProfile = new SharedProfileOptions
         {
             Enabled = true,
@@ -225,7 +226,7 @@ public class OidcRemoteServicesTests
         var caughtUp = await phone.SyncAsync();
         Assert.Equal((0, 1, "l"), (caughtUp.ItemsSyncedToServer, caughtUp.ItemsSyncedFromServer, await phone.GetPreferenceAsync("size")));
 
-        laptopServices.GetRequiredService<IdentityOptions>().ProfileApiEndpoint = ClosedPortUrl();
+        laptopServices.GetRequiredService<IdentityOptions>().Preferences!.ApiEndpoint = ClosedPortUrl();
         var failed = await laptop.SyncAsync();
         Assert.False(failed.Success);
         Assert.NotNull(failed.ErrorMessage);

@@ -5,7 +5,7 @@ namespace BrinoRex.Identity;
 
 /// <summary>
 /// Keeps the signed-in user's preferences in the local <see cref="IIdentityStorage"/>, each with the time it was
-/// written, and syncs them with <c>GET</c>/<c>PUT {ProfileApiEndpoint}/users/{userId}/preferences</c>.
+/// written, and syncs them with <c>GET</c>/<c>PUT {Preferences.ApiEndpoint}/users/{userId}/preferences</c>.
 /// A preference changed on both sides is settled by the configured <see cref="ConflictResolution"/>
 /// (<see cref="SharedProfileOptions.ConflictResolution"/>).
 /// </summary>
@@ -52,7 +52,7 @@ public class UserPreferencesSync : IUserPreferencesSync
             return new SyncResult { ErrorMessage = "No user is signed in." };
 
         var userId = _currentUser.UserId;
-        var url = $"{_options.ProfileApiEndpoint?.TrimEnd('/')}/users/{Uri.EscapeDataString(userId)}/preferences";
+        var url = $"{_options.Preferences?.ApiEndpoint.TrimEnd('/')}/users/{Uri.EscapeDataString(userId)}/preferences";
         var resolution = (_options.SharedProfile ?? new SharedProfileOptions()).ConflictResolution;
         try
         {
