@@ -144,8 +144,16 @@ public class OidcRemoteServicesTests
         Assert.Equal(["openid", "profile", "email"], library.ProviderOptions.DefaultScopes);
         Assert.Equal("https://app.test/bye", library.ProviderOptions.PostLogoutRedirectUri);
         Assert.Equal("https://api.test", library.ProviderOptions.AdditionalProviderParameters["audience"]);
-        Assert.Equal(("/signin/done", "/authentication/logout-callback"),
-            (library.AuthenticationPaths.LogInCallbackPath, library.AuthenticationPaths.LogOutCallbackPath));
+        Assert.Equal(("/signin/done", "/authentication/logout-callback", "/signin/login", "/authentication/logout"),
+            (library.AuthenticationPaths.LogInCallbackPath, library.AuthenticationPaths.LogOutCallbackPath,
+             library.AuthenticationPaths.LogInPath, library.AuthenticationPaths.LogOutPath));
+        Assert.Equal("https://app.test/signin/done", library.ProviderOptions.RedirectUri);
+
+        // Without an explicit post-logout URI the provider sends the browser back to the signed-out callback path.
+        (services, _) = Host(o => o.OpenIdConnect!.SignedOutCallbackPath = "/signin/oidc-signed-out");
+        library = services.GetRequiredService<IOptionsSnapshot<RemoteAuthenticationOptions<OidcProviderOptions>>>().Value;
+        Assert.Equal(("https://app.test/authentication/login-callback", "https://app.test/signin/oidc-signed-out"),
+            (library.ProviderOptions.RedirectUri, library.ProviderOptions.PostLogoutRedirectUri));
     }
 
     [Fact]

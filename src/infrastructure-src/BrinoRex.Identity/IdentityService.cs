@@ -179,6 +179,6 @@ public class IdentityService : IIdentityService, IValidationEvidenceAccessTokenP
 
     // The route of another action on the page that serves the callback path: "/authentication/login-callback"
     // gives "/authentication/login".
-    private static string ActionPath(string callbackPath, string action) =>
+    internal static string ActionPath(string callbackPath, string action) =>
         callbackPath[..(callbackPath.LastIndexOf('/') + 1)] + action;
 }

@@ -233,6 +233,10 @@ public static class ServiceCollectionExtensions
             opts.ProviderOptions.ResponseType = oidc.ResponseType;
             opts.AuthenticationPaths.LogInCallbackPath = oidc.CallbackPath;
             opts.AuthenticationPaths.LogOutCallbackPath = oidc.SignedOutCallbackPath;
+            opts.AuthenticationPaths.LogInPath = IdentityService.ActionPath(oidc.CallbackPath, Microsoft.AspNetCore.Components.WebAssembly.Authentication.RemoteAuthenticationActions.LogIn);
+            opts.AuthenticationPaths.LogOutPath = IdentityService.ActionPath(oidc.SignedOutCallbackPath, Microsoft.AspNetCore.Components.WebAssembly.Authentication.RemoteAuthenticationActions.LogOut);
+            opts.ProviderOptions.RedirectUri = oidc.CallbackPath.TrimStart('/');
+            opts.ProviderOptions.PostLogoutRedirectUri = oidc.SignedOutCallbackPath.TrimStart('/');
             opts.ProviderOptions.DefaultScopes.Clear();
             foreach (var scope in oidc.Scopes)
             {
