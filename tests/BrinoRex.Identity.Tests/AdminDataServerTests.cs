@@ -205,14 +205,14 @@ public class AdminDataServerTests
         var provisioner = s.GetRequiredService<IBrinoRexClientProvisioner>();
 
         // The selection is the data server: the registry's Keycloak server and its default realm serve.
-        var web = await provisioner.ProvisionAsync(new("portal", BrinoRexClientAppType.Web, "https://portal.example/"));
-        Assert.Equal((true, "brinorex", "https://portal.example/authentication/login-callback"), (web.Created, web.Realm, web.RedirectUris.Single()));
+        var web = await provisioner.ProvisionAsync(new("portal", BrinoRexClientAppType.Web, "https://portal.example:8443/console/"));
+        Assert.Equal((true, "brinorex", "https://portal.example:8443/console/authentication/login-callback"), (web.Created, web.Realm, web.RedirectUris.Single()));
         var native = new BrinoRexClientProvisioningRequest("desk", BrinoRexClientAppType.Native);
         Assert.True((await provisioner.ProvisionAsync(native)).Created);
         Assert.False((await provisioner.ProvisionAsync(native)).Created);
         Assert.Single((await KeycloakAdmin(server, HttpMethod.Get, "brinorex/clients?clientId=desk"))!.AsArray());
         var portal = (await KeycloakAdmin(server, HttpMethod.Get, "brinorex/clients?clientId=portal"))!.AsArray().Single()!;
-        Assert.Equal(("https://portal.example", "https://portal.example/authentication/logout-callback"),
+        Assert.Equal(("https://portal.example:8443", "https://portal.example:8443/console/authentication/logout-callback"),
             ((string?)portal["webOrigins"]![0], (string?)portal["attributes"]!["post.logout.redirect.uris"]));
 
         // A native client with a stale redirect is repaired; a web client and a right native client are left alone.

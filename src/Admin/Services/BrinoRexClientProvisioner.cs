@@ -62,7 +62,7 @@ public class BrinoRexClientProvisioner : IBrinoRexClientProvisioner, IBrinoRexNa
         };
         if (request.AppType == BrinoRexClientAppType.Web)
         {
-            client["webOrigins"] = ToJsonArray([appUrl!]);
+            client["webOrigins"] = ToJsonArray([new Uri(appUrl!).GetLeftPart(UriPartial.Authority)]);
             attributes["post.logout.redirect.uris"] = appUrl + oidc.SignedOutCallbackPath;
         }
 
