@@ -101,7 +101,9 @@ public static class DataServerStub
     /// </summary>
     public static void Map(RouteGroupBuilder data)
     {
-        data.MapGet("/health", () => Results.Json(new { status = "Healthy", server = "data" }));
+        // A running data server answers at its base path as at /health.
+        foreach (var path in new[] { "/", "/health" })
+            data.MapGet(path, () => Results.Json(new { status = "Healthy", server = "data" }));
 
         var store = new Store();
         store.Install(store.Catalog[0]);

@@ -364,6 +364,7 @@ public class AdminConsoleTests
         Assert.True((await registry.TestConnectionAsync(Keycloak(stub, "nowhere"))).Success); // the admin API answers
         Assert.True((await registry.TestConnectionAsync(App(stub.Url(BrinoRexAppServerStub.BasePath)))).Success);
         Assert.True((await registry.TestConnectionAsync(sharedProfiles)).Success);
+        Assert.True((await registry.TestConnectionAsync(new AdminServer { Type = ServerType.DataServer, BaseUrl = stub.Url(DataServerStub.BasePath) })).Success);
 
         async Task<string?> RegistryFails(AdminServer server)
         {
@@ -377,6 +378,7 @@ public class AdminConsoleTests
         Assert.Equal("Keycloak connection failed: Unauthorized", await RegistryFails(Keycloak(stub, "nowhere", wrongPassword)));
         Assert.StartsWith("Cannot reach Keycloak server: ", await RegistryFails(new AdminServer { Type = ServerType.Keycloak, BaseUrl = closed }));
         Assert.StartsWith("Cannot reach BrinoRex App: ", await RegistryFails(App(closed)));
+        Assert.StartsWith("Cannot reach SharedProfile API: ", await RegistryFails(new AdminServer { Type = ServerType.DataServer, BaseUrl = closed }));
         Assert.Equal("Unknown server type: Mock", await RegistryFails(new AdminServer { Type = ServerType.Mock }));
     }
 }
