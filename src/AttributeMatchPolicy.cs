@@ -70,7 +70,7 @@ public class AttributeMatchPolicy : AbacPolicyBase
 
     private static bool DefaultComparer(object? a, object? b)
     {
-        if (a is null && b is null) return true;
+        if (a is null && b is null) return false;
         if (a is null || b is null) return false;
         return string.Equals(a.ToString(), b.ToString(), StringComparison.OrdinalIgnoreCase);
     }

@@ -130,7 +130,7 @@ public class PolicyBuilder
 
             var ownerId = ownerIdProp.GetValue(ctx.Resource)?.ToString();
             
-            if (string.Equals(ownerId, ctx.User.UserId, StringComparison.OrdinalIgnoreCase))
+            if (ownerId != null && string.Equals(ownerId, ctx.User.UserId, StringComparison.OrdinalIgnoreCase))
             {
                 return Task.FromResult(AuthorizationResult.Success());
             }
@@ -145,7 +145,7 @@ public class PolicyBuilder
     /// </summary>
     public IAuthorizationPolicy Build()
     {
-        return new DelegatePolicy(_name, _description, _requirements);
+        return new DelegatePolicy(_name, _description, _requirements.ToList());
     }
 
     private class DelegatePolicy : IAuthorizationPolicy

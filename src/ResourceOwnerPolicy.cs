@@ -45,7 +45,7 @@ public class ResourceOwnerPolicy : AbacPolicyBase
 
         var ownerId = ownerProp.GetValue(resource)?.ToString();
         
-        if (string.Equals(ownerId, user.UserId, StringComparison.OrdinalIgnoreCase))
+        if (ownerId != null && string.Equals(ownerId, user.UserId, StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }

@@ -35,6 +35,22 @@ public class AuthorizationTests
         Assert.Equal("User is not authenticated", service.GetLastFailureReason());
     }
 
+    [Fact]
+    public async Task Ownership_and_attribute_match_deny_when_both_sides_are_missing()
+    {
+        var anonymous = User(null);
+        var orphan = new Document(null!, "", null!);
+
+        Assert.False(AbacPolicyBuilder.Create("own").RequireOwnership().Build().Evaluate(anonymous, orphan, null));
+        Assert.False(AbacPolicyBuilder.Create("match").RequireAttributeMatch("Email", "Claims.email").Build()
+            .Evaluate(anonymous, orphan, null));
+        Assert.False(new ResourceOwnerPolicy().Evaluate(anonymous, orphan, null));
+        Assert.False(new AttributeMatchPolicy("Email", "Claims.email").Evaluate(anonymous, orphan, null));
+        var owner = await new PolicyBuilder().WithName("owner").RequireOwnership().Build()
+            .EvaluateAsync(new AuthorizationContext { User = anonymous, Resource = orphan });
+        Assert.Equal("User is not the resource owner", owner.FailureReason);
+    }
+
     [Theory]
     [InlineData("any-permission", "demo-admin", true)]   // "*" covers every permission
     [InlineData("any-permission", "demo-user", false)]

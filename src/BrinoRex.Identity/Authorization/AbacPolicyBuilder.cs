@@ -110,7 +110,8 @@ public class AbacPolicyBuilder
                 return false;
             }
 
-            return string.Equals(property.GetValue(resource)?.ToString(), user.UserId, StringComparison.OrdinalIgnoreCase);
+            var ownerId = property.GetValue(resource)?.ToString();
+            return ownerId != null && string.Equals(ownerId, user.UserId, StringComparison.OrdinalIgnoreCase);
         });
         return this;
     }
@@ -222,14 +223,14 @@ public class AbacPolicyBuilder
                     break;
             }
 
-            return string.Equals(resourceValue, userValue, StringComparison.OrdinalIgnoreCase);
+            return resourceValue != null && string.Equals(resourceValue, userValue, StringComparison.OrdinalIgnoreCase);
         });
         return this;
     }
 
     public IAbacPolicy Build()
     {
-        return new BuiltAbacPolicy(_name, _description, _priority, _isEnabled, _conditions);
+        return new BuiltAbacPolicy(_name, _description, _priority, _isEnabled, _conditions.ToList());
     }
 
     /// <summary>

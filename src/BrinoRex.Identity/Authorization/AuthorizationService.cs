@@ -43,7 +43,7 @@ public class AuthorizationService : IAuthorizationService
             Resource = resource,
             ResourceType = typeof(TResource).Name,
             Action = action,
-            Data = context ?? new Dictionary<string, object>()
+            Data = context != null ? new Dictionary<string, object>(context) : new Dictionary<string, object>()
         };
 
         // Add tenant context if available
@@ -224,6 +224,7 @@ public class AuthorizationService : IAuthorizationService
                 var result = await policy.EvaluateAsync(context);
                 if (result.Succeeded)
                 {
+                    _lastFailureReason = null;
                     return true;
                 }
             }
