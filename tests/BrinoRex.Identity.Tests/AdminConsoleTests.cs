@@ -86,6 +86,29 @@ public class AdminConsoleTests
     }
 
     [Fact]
+    public async Task Browser_server_storage_keeps_credentials_in_memory_and_never_overwrites_what_it_cannot_read()
+    {
+        var js = new BrowserJSRuntime();
+        using var sp = Build(js);
+        var storage = Get<IAdminConfigStorage>(sp);
+        await storage.SaveServerAsync(new AdminServer
+        {
+            Id = "kc", Name = "KC",
+            Auth = new AuthConfig { Method = AuthMethod.Password, Username = "admin", Password = "secret-1", ClientSecret = "secret-2", Token = "secret-3" }
+        });
+        await Get<IServerConfigStorage>(sp).AddServerAsync(new AdminServer { Id = "s2", Auth = new AuthConfig { Password = "secret-4" } });
+        var stored = await js.InvokeAsync<string>("localStorage.getItem", "brinorex_admin_servers");
+        Assert.Contains("\"username\":\"admin\"", stored);
+        Assert.DoesNotContain("secret", stored);
+        Assert.Equal("secret-1", (await storage.GetServerAsync("kc"))!.Auth.Password);
+
+        await js.InvokeVoidAsync("localStorage.setItem", "brinorex_admin_servers", "[{not json");
+        await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => Get<IAdminConfigStorage>(sp).SaveServerAsync(new AdminServer { Id = "new" }));
+        await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => Get<IServerConfigStorage>(sp).AddServerAsync(new AdminServer { Id = "new" }));
+        Assert.Equal("[{not json", await js.InvokeAsync<string>("localStorage.getItem", "brinorex_admin_servers"));
+    }
+
+    [Fact]
     public async Task Registry_server_storage_and_context_keep_their_state_in_the_browser()
     {
         var js = new BrowserJSRuntime();
@@ -296,6 +319,7 @@ public class AdminConsoleTests
         {
             var user = new AdminUser { Id = id, DisplayName = id.ToUpperInvariant() };
             user.SetAttribute("timezone", "UTC");
+            user.Metadata["team"] = "zed";
             await profiles.CreateUserAsync(user);
         }
         var page = await data.GetUsersAsync(new UserQuery { Search = "ZED", SortBy = "userId", SortDescending = true, PageSize = 2, Page = 1 });
@@ -306,7 +330,7 @@ public class AdminConsoleTests
         read.DisplayName = "Zed B";
         await profiles.UpdateUserAsync("zed-b", read);
         read = (await data.GetUserAsync("zed-b"))!;
-        Assert.Equal(("Zed B", "UTC"), (read.DisplayName, read.GetAttribute("timezone")));
+        Assert.Equal(("Zed B", "UTC", "zed"), (read.DisplayName, read.GetAttribute("timezone"), read.Metadata["team"]?.ToString()));
         await profiles.DeleteUserAsync("zed-b");
         Assert.Null(await profiles.GetUserAsync("zed-b"));
         await Assert.ThrowsAsync<AdminProviderException>(() => profiles.ResetPasswordAsync("zed-a", "x"));

@@ -159,7 +159,15 @@ public class BrinoRexClientProvisioner : IBrinoRexClientProvisioner, IBrinoRexNa
         }
 
         var response = await _httpClient.SendAsync(request, cancellationToken);
-        response.EnsureSuccessStatusCode();
+        try
+        {
+            response.EnsureSuccessStatusCode();
+        }
+        catch
+        {
+            response.Dispose();
+            throw;
+        }
         return response;
     }
 

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.JSInterop;
 using BrinoRex.Identity.Admin.Models;
 
@@ -130,7 +131,7 @@ namespace BrinoRex.Identity.Admin.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"[BrinoRex.Identity.Admin] Failed to get servers from storage: {ex.Message}");
-                return [];
+                throw;
             }
         }
 
@@ -366,10 +367,26 @@ namespace BrinoRex.Identity.Admin.Services
 
         private async Task SaveServersAsync(List<AdminServer> servers)
         {
-            var json = JsonSerializer.Serialize(servers, _jsonOptions);
+            var json = SerializeWithoutCredentials(servers, _jsonOptions);
             await _jsRuntime.InvokeVoidAsync("localStorage.setItem", STORAGE_KEY, json);
             _cachedServers = servers;
             _cacheValid = true;
+        }
+
+        /// <summary>
+        /// Serializes servers for localStorage without their credentials (password, client secret, token):
+        /// any script on the origin can read localStorage, so credentials stay in memory for the session only.
+        /// </summary>
+        internal static string SerializeWithoutCredentials(List<AdminServer> servers, JsonSerializerOptions jsonOptions)
+        {
+            var nodes = JsonSerializer.SerializeToNode(servers, jsonOptions)!.AsArray();
+            foreach (var auth in nodes.Select(node => node?["auth"] as JsonObject))
+            {
+                auth?.Remove("password");
+                auth?.Remove("clientSecret");
+                auth?.Remove("token");
+            }
+            return nodes.ToJsonString(jsonOptions);
         }
 
         private async Task RemoveItemAsync(string key)

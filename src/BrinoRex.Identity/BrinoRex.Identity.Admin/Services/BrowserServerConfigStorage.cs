@@ -56,7 +56,7 @@ namespace BrinoRex.Identity.Admin.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"[BrinoRex.Identity.Admin] Failed to load servers from storage: {ex.Message}");
-                return [];
+                throw;
             }
         }
 
@@ -67,7 +67,7 @@ namespace BrinoRex.Identity.Admin.Services
         {
             try
             {
-                var json = JsonSerializer.Serialize(servers, _jsonOptions);
+                var json = BrowserAdminConfigStorage.SerializeWithoutCredentials(servers, _jsonOptions);
                 await _jsRuntime.InvokeVoidAsync("localStorage.setItem", STORAGE_KEY, json);
 
                 _cachedServers = [.. servers];

@@ -168,10 +168,10 @@ public class ServerConnectionTester
     {
         try
         {
-            var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+            using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             var wellKnownUrl = $"{server.BaseUrl.TrimEnd('/')}/realms/{realm}/.well-known/openid-configuration";
             
-            var response = await httpClient.GetAsync(wellKnownUrl);
+            using var response = await httpClient.GetAsync(wellKnownUrl);
             
             if (response.IsSuccessStatusCode)
             {

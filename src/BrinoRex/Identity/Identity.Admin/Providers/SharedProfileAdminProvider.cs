@@ -89,7 +89,7 @@ public class SharedProfileAdminProvider : IAdminProvider
         catch (Exception ex)
         {
             Console.WriteLine($"[SharedProfileAdminProvider] Failed to get users: {ex.Message}");
-            return PagedResult<AdminUser>.Empty(query.Page, query.PageSize);
+            throw new AdminProviderException($"Failed to get users: {ex.Message}", ex);
         }
     }
 
@@ -103,7 +103,7 @@ public class SharedProfileAdminProvider : IAdminProvider
         catch (Exception ex)
         {
             Console.WriteLine($"[SharedProfileAdminProvider] Failed to get user {userId}: {ex.Message}");
-            return null;
+            throw new AdminProviderException($"Failed to get user {userId}: {ex.Message}", ex);
         }
     }
 
@@ -310,6 +310,7 @@ public class SharedProfileAdminProvider : IAdminProvider
             PreferredLanguage = user.GetAttribute("preferredLanguage"),
             ThemePreference = user.GetAttribute("themePreference"),
             Timezone = user.GetAttribute("timezone"),
+            CustomFields = new Dictionary<string, object?>(user.Metadata),
             UpdatedAt = user.UpdatedAt ?? DateTimeOffset.UtcNow
         };
     }
