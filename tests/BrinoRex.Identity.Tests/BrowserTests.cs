@@ -109,6 +109,7 @@ public class BrowserTests
     [InlineData("https://www.example.com/", null)]
     [InlineData("https://example.com/", null)]
     [InlineData("http://acme.localhost:5000/", "acme")]
+    [InlineData("http://127.0.0.1:5000/", null)]
     public async Task Subdomain_tenant_resolver_takes_the_first_label_unless_reserved(string uri, string? expected)
     {
         var navigation = new BrowserNavigationManager(new Uri(new Uri(uri), "/").AbsoluteUri, uri);

@@ -12,7 +12,12 @@ using BrinoRex.Identity.Migration;
 using BrinoRex.Identity.Offline;
 using BrinoRex.Identity.Storage;
 using BrinoRex.Identity.Users;
+using BrinoRex.Stubs.Browser;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using ServerProfileModel = BrinoRex.Identity.ServerProfile.ServerProfile;
 
 namespace BrinoRex.Identity.Tests;
@@ -58,6 +63,7 @@ public class LocalIdentityTests : IDisposable
         Assert.DoesNotContain("s3cret", alice.PasswordHash);
         Assert.Null(bob.PasswordHash);
         await Assert.ThrowsAsync<InvalidOperationException>(() => users.CreateUserAsync("Guest"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => users.CreateUserAsync(" guest!"));
 
         await users.UpdateUserAsync(bob.UserId, u => u.Email = "bob@example.test");
         await users.DeleteUserAsync(alice2.UserId);
@@ -124,6 +130,23 @@ public class LocalIdentityTests : IDisposable
         await again.LogoutAsync();
         Assert.Equal("guest", again.CurrentUser.UserId);
         Assert.True(await again.CheckSessionAsync());
+    }
+
+    [Fact]
+    public async Task Login_with_the_oidc_provider_goes_to_the_sign_in_that_AddBrinoRexIdentity_registers()
+    {
+        var navigation = new BrowserNavigationManager("https://app.test/", "https://app.test/");
+        var signIn = new BrowserSignIn();
+        using var scope = Build(extra: s => s.AddSingleton<NavigationManager>(navigation)
+            .AddSingleton<IJSRuntime>(new BrowserJSRuntime(navigation))
+            .AddBrinoRexIdentity(o => o.UseKeycloak("http://127.0.0.1/realms/demo", "app"))
+            .AddSingleton<AuthenticationStateProvider>(signIn).AddSingleton<IAccessTokenProvider>(signIn)).CreateScope();
+        var identity = scope.ServiceProvider.GetRequiredService<IIdentityService>();
+
+        await identity.LoginAsync("https://app.test/reports", "oidc");
+
+        Assert.IsType<HybridIdentityService>(identity);
+        Assert.Equal("https://app.test/authentication/login", navigation.Uri);
     }
 
     [Fact]
@@ -231,7 +254,11 @@ public class LocalIdentityTests : IDisposable
         kv.Set("user:gina:theme", "light");
         Directory.CreateDirectory(Path.Combine(paths.GetUserHome("frank"), "docs"));
 
+        // A file where frank's new home goes fails the first run; the next run finishes the migration.
+        File.WriteAllText(paths.GetUserHome("c-frank"), "");
         var migration = scope.ServiceProvider.GetRequiredService<ILocalUserIdMigrationService>();
+        await Assert.ThrowsAsync<IOException>(() => migration.MigrateBoundUsersAsync());
+        File.Delete(paths.GetUserHome("c-frank"));
         await migration.MigrateBoundUsersAsync();
         await migration.MigrateBoundUsersAsync();
 

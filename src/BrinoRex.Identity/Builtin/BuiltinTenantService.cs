@@ -187,6 +187,11 @@ public class BuiltinTenantService : ITenantService
             throw new InvalidOperationException($"Tenant '{tenantId}' not found.");
         }
 
+        if (!data.Members.Any(m => m.UserId.Equals(userId, StringComparison.OrdinalIgnoreCase)))
+        {
+            throw new InvalidOperationException($"User '{userId}' is not a member of tenant '{tenantId}'.");
+        }
+
         foreach (var member in data.Members)
         {
             member.IsOwner = false;

@@ -143,7 +143,8 @@ public class HybridIdentityService : IIdentityService
         {
             await LoginAsync(lastUserId);
         }
-        else if (_localOptions.AllowGuest)
+
+        if (!_currentUser.IsAuthenticated && _localOptions.AllowGuest)
         {
             var guest = await _localUserService.GetOrCreateGuestAsync();
             await _localUserService.SignInAsync(guest.UserId);

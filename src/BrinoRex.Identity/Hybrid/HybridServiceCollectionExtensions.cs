@@ -97,7 +97,7 @@ public static class HybridServiceCollectionExtensions
             var userDataPath = sp.GetService<IUserDataPath>();
             var migrationService = sp.GetService<ILocalUserIdMigrationService>();
 
-            return new HybridIdentityService(options, localUserService, localCurrentUser, localUserStore, deviceFeatures, initializers, null, userDataPath, migrationService);
+            return new HybridIdentityService(options, localUserService, localCurrentUser, localUserStore, deviceFeatures, initializers, sp.GetService<IdentityService>(), userDataPath, migrationService);
         });
 
         return services;

@@ -35,15 +35,16 @@ public sealed class LocalUserIdMigrationService : ILocalUserIdMigrationService
         if (migrations.Count == 0)
             return;
 
+        await MigrateLastSignedInUserIdAsync(migrations).ConfigureAwait(false);
+        await MigrateUserScopedPreferenceKeysAsync(migrations, cancellationToken).ConfigureAwait(false);
+        MigrateUserDirectories(migrations);
+
         foreach (var migration in migrations)
         {
             migration.User.UserId = migration.NewUserId;
         }
 
         await _store.ReplaceAllAsync(users).ConfigureAwait(false);
-        await MigrateLastSignedInUserIdAsync(migrations).ConfigureAwait(false);
-        await MigrateUserScopedPreferenceKeysAsync(migrations, cancellationToken).ConfigureAwait(false);
-        MigrateUserDirectories(migrations);
     }
 
     private static List<PendingMigration> BuildMigrationPlan(List<LocalUser> users)
@@ -62,7 +63,7 @@ public sealed class LocalUserIdMigrationService : ILocalUserIdMigrationService
             if (string.Equals(user.UserId, nextUserId, StringComparison.Ordinal))
                 continue;
 
-            if (reservedIds.Contains(nextUserId))
+            if (reservedIds.Contains(nextUserId) && !string.Equals(user.UserId, nextUserId, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             reservedIds.Remove(user.UserId);

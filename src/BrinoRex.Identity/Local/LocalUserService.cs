@@ -27,7 +27,7 @@ public class LocalUserService : ILocalUserService
 
     public async Task<LocalUser> CreateUserAsync(string displayName, string? password = null)
     {
-        if (string.Equals(displayName, _options.GuestUserId, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(SlugifyDisplayName(displayName), _options.GuestUserId, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException(
                 $"Display name '{_options.GuestUserId}' is reserved for the guest account.");

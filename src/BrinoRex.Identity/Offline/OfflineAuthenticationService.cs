@@ -72,6 +72,7 @@ public class OfflineAuthenticationService : IOfflineAuthenticationService, IAsyn
             _cachedState = await _storage.GetAsync<OfflineAuthState>("offline_auth_state");
 
             // 初始检查网络状态
+            var wasOffline = _isOffline;
             await CheckNetworkStatusAsync();
 
             // 注册网络状态变化监听器
@@ -79,7 +80,7 @@ public class OfflineAuthenticationService : IOfflineAuthenticationService, IAsyn
             await SetupNetworkListenersAsync();
 
             // 设置宽限期定时器
-            if (_cachedState != null && _isOffline)
+            if (_cachedState != null && _isOffline && wasOffline)
             {
                 SetupGracePeriodTimer();
             }

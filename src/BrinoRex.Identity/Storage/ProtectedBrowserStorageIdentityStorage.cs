@@ -114,6 +114,8 @@ public class ProtectedBrowserStorageIdentityStorage : IIdentityStorage
         {
             // Try to load from sessionStorage
             var storedKey = await _jsRuntime.InvokeAsync<string?>("sessionStorage.getItem", KEY_STORAGE_KEY);
+            if (_encryptionKey != null)
+                return _encryptionKey;
             
             if (!string.IsNullOrEmpty(storedKey))
             {

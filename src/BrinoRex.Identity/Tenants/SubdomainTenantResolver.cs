@@ -32,7 +32,7 @@ public class SubdomainTenantResolver : ITenantResolver
             var parts = host.Split('.');
             
             // Check if we have a subdomain (tenant.example.com)
-            if (parts.Length >= 3)
+            if (parts.Length >= 3 && uri.HostNameType == UriHostNameType.Dns)
             {
                 var potentialTenantId = parts[0];
                 
