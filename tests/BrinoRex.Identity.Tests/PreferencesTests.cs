@@ -45,8 +45,6 @@ public class PreferencesTests
         Assert.Equal((ThemeValues.Light, "en-US"), (shop.ThemePreference, shop.PreferredLanguage));
         Assert.Equal(new[] { "/", "/shop" }, shop.ResolvedFrom);
         Assert.Equal(3, changes);
-
-        await app.GetAppPreferencesAsync("/");
         Assert.Equal(ThemeValues.Dark, app.GetAppField(PreferenceFields.ThemePreference, ""));
     }
 
@@ -65,6 +63,9 @@ public class PreferencesTests
         Assert.Equal(ThemeValues.Dark, prefs.GetField<string>(PreferenceFields.ThemePreference));
         Assert.Equal(14, prefs.GetField("fontSize", 0));
         Assert.Equal(ThemeValues.Dark, (await prefs.GetRawPreferencesAsync("/"))!.ThemePreference);
+        await prefs.UpdatePreferencesAsync(new PreferencesUpdate { ThemePreference = ThemeValues.Light }, "/other");
+        Assert.Equal(ThemeValues.Light, (await prefs.GetPreferencesAsync("/other")).ThemePreference);
+        Assert.Equal(ThemeValues.Dark, prefs.GetField<string>(PreferenceFields.ThemePreference));
 
         await identity.LoginAsAsync("demo-admin");
         Assert.Equal(ThemeValues.System, prefs.GetField<string>(PreferenceFields.ThemePreference));
@@ -113,6 +114,7 @@ public class PreferencesTests
         var (app, user, full) = Services(await Builtin("demo-user"));
         await app.UpdateAppPreferencesAsync(new PreferencesUpdate
         {
+            ThemePreference = ThemeValues.Dark,
             PreferredLanguage = "en-US",
             CustomFields = new() { ["density"] = "compact" },
         });
@@ -130,6 +132,11 @@ public class PreferencesTests
         Assert.Equal("compact", resolved.CustomFields["density"]);
         Assert.Equal(16, resolved.CustomFields["fontSize"]);
         Assert.Equal(new[] { "system-defaults", "app:/", "user:/docs" }, resolved.ResolvedFrom);
+
+        // A user record that sets only the language leaves the app's theme in place.
+        await user.UpdatePreferencesAsync(new PreferencesUpdate { PreferredLanguage = "de-DE" }, "/blog");
+        var blog = await full.GetFullyResolvedPreferencesAsync("/blog");
+        Assert.Equal((ThemeValues.Dark, "de-DE"), (blog.ThemePreference, blog.PreferredLanguage));
     }
 
     // ---- Resolver rules ----

@@ -70,7 +70,10 @@ public class MockUserPreferencesService : IUserPreferencesService
         var resolved = PreferencesResolver.Merge(preferences, _options);
         resolved.UserId = userId;
         resolved.ScopePath = scopePath;
-        _cachedPreferences = resolved;
+        if (scopePath == PreferencesResolver.NormalizePath(_options.ScopePath))
+        {
+            _cachedPreferences = resolved;
+        }
         return await Task.FromResult(resolved);
     }
 

@@ -40,7 +40,10 @@ public class AppPreferencesService : IAppPreferencesService
         var merged = PreferencesResolver.Merge(records, _options);
         merged.UserId = "__app__";
         merged.ScopePath = scopePath;
-        _cachedPreferences = merged;
+        if (scopePath == PreferencesResolver.NormalizePath(_options.ScopePath))
+        {
+            _cachedPreferences = merged;
+        }
 
         return Task.FromResult(merged);
     }

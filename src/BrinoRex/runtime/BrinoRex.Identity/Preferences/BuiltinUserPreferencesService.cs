@@ -66,7 +66,10 @@ public class BuiltinUserPreferencesService : IUserPreferencesService
         var merged = PreferencesResolver.Merge(records, _options);
         merged.UserId = userId;
         merged.ScopePath = scopePath;
-        _cachedPreferences = merged;
+        if (scopePath == PreferencesResolver.NormalizePath(_options.ScopePath))
+        {
+            _cachedPreferences = merged;
+        }
 
         return await Task.FromResult(merged);
     }

@@ -51,6 +51,21 @@ public class FullyResolvedPreferencesService : IFullyResolvedPreferencesService
         if (_currentUser.IsAuthenticated && _currentUser.UserId != null)
         {
             userResolved = await _userService.GetPreferencesAsync(scopePath);
+
+            // Merge the user's own records over the app-level values, so that fields no user record sets keep them
+            var userRecords = new List<UserPreferences>();
+            foreach (var path in userResolved.ResolvedFrom)
+            {
+                if (await _userService.GetRawPreferencesAsync(path) is { } record)
+                {
+                    userRecords.Add(record);
+                }
+            }
+            userResolved = PreferencesResolver.Merge(userRecords, new PreferencesOptions
+            {
+                DefaultTheme = appResolved.ThemePreference,
+                DefaultLanguage = appResolved.PreferredLanguage,
+            });
         }
 
         // Layer 1: system defaults
@@ -104,7 +119,14 @@ public class FullyResolvedPreferencesService : IFullyResolvedPreferencesService
 
     private async void OnAnyChanged()
     {
-        var resolved = await GetFullyResolvedPreferencesAsync();
-        PreferencesChanged?.Invoke(resolved);
+        try
+        {
+            var resolved = await GetFullyResolvedPreferencesAsync();
+            PreferencesChanged?.Invoke(resolved);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[BrinoRex.Identity] Failed to refresh fully resolved preferences: {ex.Message}");
+        }
     }
 }

@@ -244,7 +244,7 @@ public class ServerProfileService : IServerProfileService
 
             // Profile and data endpoints live on the same origin as the auth server
             var uri = new Uri(baseUrl);
-            var isDefaultPort = uri.Port == 80 || uri.Port == 443;
+            var isDefaultPort = uri.IsDefaultPort;
 
             var serverUrl = isDefaultPort
                 ? $"{uri.Scheme}://{uri.Host}"
