@@ -114,6 +114,7 @@ public class ProtectedBrowserStorageIdentityStorage : IIdentityStorage
         {
             // Try to load from sessionStorage
             var storedKey = await _jsRuntime.InvokeAsync<string?>("sessionStorage.getItem", KEY_STORAGE_KEY);
+            // Another call may have loaded or created the key while this one waited
             if (_encryptionKey != null)
                 return _encryptionKey;
             
