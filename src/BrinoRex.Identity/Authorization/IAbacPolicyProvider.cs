@@ -57,7 +57,7 @@ public class InMemoryAbacPolicyProvider : IAbacPolicyProvider
 
     public Task<IEnumerable<IAbacPolicy>> GetPoliciesAsync(string resourceType, string action)
     {
-        var mappings = _resourcePolicies
+        var policies = _resourcePolicies
             .Where(p => (p.ResourceType == "*" || p.ResourceType.Equals(resourceType, StringComparison.OrdinalIgnoreCase)) &&
                         (p.Action == "*" || p.Action.Equals(action, StringComparison.OrdinalIgnoreCase)))
             .Select(p => _policies.GetValueOrDefault(p.PolicyName))
@@ -66,7 +66,7 @@ public class InMemoryAbacPolicyProvider : IAbacPolicyProvider
             .Cast<IAbacPolicy>()
             .ToList();
 
-        return Task.FromResult<IEnumerable<IAbacPolicy>>(mappings);
+        return Task.FromResult<IEnumerable<IAbacPolicy>>(policies);
     }
 
     public Task<IAbacPolicy?> GetPolicyByNameAsync(string policyName)
