@@ -54,7 +54,7 @@ public class AttributeMatchPolicy : AbacPolicyBase
             "Email" => user.Email,
             "DisplayName" => user.DisplayName,
             _ when _userAttribute.StartsWith("Claims.") => user.Claims.TryGetValue(_userAttribute[7..], out var claimVal) ? claimVal : null,
-            _ => (string?)null
+            _ => null
         };
 
         // Compare
