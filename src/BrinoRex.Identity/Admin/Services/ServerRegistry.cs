@@ -205,9 +205,8 @@ public class ServerRegistry : IServerRegistry
         try
         {
             var baseUrl = server.BaseUrl.TrimEnd('/');
-            var url = $"{baseUrl}";
 
-            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            using var request = new HttpRequestMessage(HttpMethod.Get, baseUrl);
             await AddAuthorizationHeader(request, server);
 
             var response = await _httpClient.SendAsync(request);
