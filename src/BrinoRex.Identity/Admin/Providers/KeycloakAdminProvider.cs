@@ -251,10 +251,10 @@ public class KeycloakAdminProvider : IAdminProvider
         using var response = await _httpClient.PostAsync(tokenUrl, new FormUrlEncodedContent(form));
         await EnsureSuccessAsync(response, "Keycloak sign-in failed");
 
-        var token = await response.Content.ReadFromJsonAsync<JsonElement>();
-        _token = token.GetProperty("access_token").GetString();
+        var tokenResponse = await response.Content.ReadFromJsonAsync<JsonElement>();
+        _token = tokenResponse.GetProperty("access_token").GetString();
         _tokenExpiresAt = DateTimeOffset.UtcNow.AddSeconds(
-            (token.TryGetProperty("expires_in", out var expiresIn) ? expiresIn.GetInt32() : 60) - 10);
+            (tokenResponse.TryGetProperty("expires_in", out var expiresIn) ? expiresIn.GetInt32() : 60) - 10);
         return _token;
     }
 
