@@ -31,7 +31,7 @@ namespace BrinoRex.Identity.Admin.Providers
         public AdminServer Server => _server;
 
         /// <summary>
-        /// Gets the base URL with API path.
+        /// Gets the server's base URL without a trailing slash.
         /// </summary>
         private string GetBaseUrl() => _server.BaseUrl.TrimEnd('/');
 
