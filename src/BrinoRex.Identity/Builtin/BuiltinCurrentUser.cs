@@ -55,10 +55,10 @@ public class BuiltinCurrentUser : ICurrentUser
         var normalized = group.StartsWith("/") ? group : "/" + group;
         foreach (var g in _groups)
         {
-            var gn = g.StartsWith("/") ? g : "/" + g;
-            if (string.Equals(gn, normalized, StringComparison.OrdinalIgnoreCase))
+            var normalizedUserGroup = g.StartsWith("/") ? g : "/" + g;
+            if (string.Equals(normalizedUserGroup, normalized, StringComparison.OrdinalIgnoreCase))
                 return true;
-            if (gn.StartsWith(normalized + "/", StringComparison.OrdinalIgnoreCase))
+            if (normalizedUserGroup.StartsWith(normalized + "/", StringComparison.OrdinalIgnoreCase))
                 return true;
         }
         return false;
