@@ -67,7 +67,7 @@ public class BuiltinIdentityOptions
     /// 是否启用访客登录入口（后端实现无关的 UI 层可见性开关）。
     /// </summary>
     /// <remarks>
-    /// SPEC-LOGIN-003 US-P1。控制登录页是否显示「访客登录」按钮。
+    /// 控制登录页是否显示「访客登录」按钮。
     /// 该开关只影响 UI 可见性，不改变 IIdentityService 的任何 API 契约；
     /// 即便为 <c>true</c>，真正激活访客身份仍需用户在登录页显式点击「访客登录」按钮
     /// （IGuestLoginService.StartAsync），不会有任何 Provider 在 StartAsync 后自动激活访客。

@@ -6,7 +6,7 @@ namespace BrinoRex.Identity.Builtin;
 /// <summary>
 /// 内置身份认证服务
 /// <para>
-/// v3: 已迁移到基于 <see cref="IIdentityStorage"/>（文档/MET/blob 通用存储）的持久化层，
+/// 已迁移到基于 <see cref="IIdentityStorage"/>（文档/MET/blob 通用存储）的持久化层，
 /// 使用 key <c>builtin_logged_in_user</c> 维护当前登录用户的跨刷新会话；
 /// 保留原有公共 API 兼容（LoginAsAsync / LogoutAsync / CheckSessionAsync 等）。
 /// </para>
