@@ -37,8 +37,8 @@ public static class HybridServiceCollectionExtensions
 
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IAppDataInitializer, DefaultAppDataInitializer>());
 
-        // 使用 v3 统一存储接口
-        // Use v3 unified storage interface
+        // 使用统一存储接口
+        // Use unified storage interface
         services.TryAddScoped<IIdentityStorage, InMemoryIdentityStorage>();
 
         // 规范用户ID服务（单例，全局共享）

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Migrates existing bound users' ids onto the deterministic-from-binding rule (D2-b):
+/// Migrates existing bound users' ids onto the deterministic-from-binding rule:
 /// any <see cref="LocalUser"/> whose <c>UserId</c> does not match the deterministic
 /// derivation from any of its <see cref="LocalUser.Bindings"/> is rewritten via
 /// <see cref="LocalUserRekeyService.RemapUserIdAsync"/> to the canonical id.

@@ -6,7 +6,7 @@ using BrinoRex.Core.Identity;
 using BrinoRex.Identity.ServerProfile;
 
 /// <summary>
-/// Canonical-user-id service (plan.md Phase 2). Owns the two id rules under one
+/// Canonical-user-id service. Owns the two id rules under one
 /// seam so AppUserContextProvider, AuthState, ProfileAuthenticateFlow, and
 /// UserSyncService don't have to reimplement them:
 ///
@@ -17,10 +17,10 @@ using BrinoRex.Identity.ServerProfile;
 /// tuple from the server's profile-auth/resolve response), derive a
 /// deterministic GUID from <c>origin|subject</c> so two different servers
 /// that issue the same OIDC sub for the same human still produce the same
-/// canonical id (plan.md Phase 1.3).</item>
+/// canonical id.</item>
 /// <item><b>ObjectId guard.</b> Treat BSON-ObjectId-shaped strings (24 hex chars)
 /// as legacy and let the caller mint a fresh GUID rather than promote the
-/// legacy id to canonical (plan.md Phase 2.3).</item>
+/// legacy id to canonical.</item>
 /// </list>
 /// </summary>
 public interface ICanonicalUserIdService
@@ -41,12 +41,12 @@ public interface ICanonicalUserIdService
     /// <summary>
     /// Resolve the canonical id for a remote-user record. Looks up an existing
     /// <see cref="LocalUserRemoteBinding"/> for the snapshot by its origin/subject
-    /// first (D2-c), then reconciles against the in-flight identity if supplied:
+    /// first, then reconciles against the in-flight identity if supplied:
     /// <list type="bullet">
     /// <item>Stored binding has the same subject → reuse <c>binding.RemoteLocalUserId</c>
     ///       (provider/host changes preserve identity).</item>
     /// <item>Stored binding has a different subject (server reset) → mint a fresh GUID
-    ///       so the new account doesn't inherit prior history (plan.md D4).</item>
+    ///       so the new account doesn't inherit prior history.</item>
     /// <item>No binding, no origin+subject → mint a fresh GUID
     ///       (legacy server that doesn't expose the tuple).</item>
     /// </list>
@@ -56,7 +56,7 @@ public interface ICanonicalUserIdService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Canonical-id decision for the sync queue (plan.md §2.7 / §2.9).
+    /// Canonical-id decision for the sync queue.
     /// <list type="bullet">
     /// <item><b>Guest:</b> always <c>null</c>. Local/guest writes never enter the sync queue.</item>
     /// <item><b>Local-only, authenticated:</b> prefer <see cref="BrinoRex.Core.Identity.ICurrentUser.StableId"/>
