@@ -5,9 +5,9 @@ using System.Threading.Tasks;
 
 /// <summary>
 /// Migrates existing bound users' ids onto the deterministic-from-binding rule:
-/// any <see cref="LocalUser"/> whose <c>UserId</c> does not match the deterministic
-/// derivation from any of its <see cref="LocalUser.Bindings"/> is rewritten via
-/// <see cref="LocalUserRekeyService.RemapUserIdAsync"/> to the canonical id.
+/// any <see cref="LocalUser"/> whose <c>UserId</c> does not match the
+/// <see cref="LocalUserRemoteBinding.CanonicalSyncUserId"/> its <see cref="LocalUser.RemoteBindings"/>
+/// carry is rewritten to that canonical id.
 ///
 /// <para><b>Idempotent.</b> A user already using the canonical id is skipped without
 /// rewriting. Safe to run repeatedly; designed to be wired as a one-shot migration on
