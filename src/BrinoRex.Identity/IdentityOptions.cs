@@ -11,7 +11,7 @@ public class IdentityOptions
     public AuthenticationMode Mode { get; set; } = AuthenticationMode.OpenIdConnect;
 
     /// <summary>
-    /// OpenID Connect configuration. Required when Mode is OpenIdConnect or EmbeddedWebView.
+    /// OpenID Connect configuration. Required when Mode is OpenIdConnect.
     /// </summary>
     public OpenIdConnectOptions? OpenIdConnect { get; set; }
 
@@ -21,7 +21,7 @@ public class IdentityOptions
     public ProfileStorageMode ProfileStorage { get; set; }
 
     /// <summary>
-    /// Base URL for profile API. Required when ProfileStorage is Server or Sync.
+    /// Base URL for profile API. Required when ProfileStorage is RemoteApi or Hybrid.
     /// </summary>
     public string? ProfileApiEndpoint { get; set; }
 
@@ -46,7 +46,7 @@ public class IdentityOptions
     public AuthorizationOptions Authorization { get; set; } = new();
 
     /// <summary>
-    /// Shared profile configuration. Only used when ProfileStorage is Sync.
+    /// Shared profile configuration.
     /// </summary>
     public SharedProfileOptions? SharedProfile { get; set; }
 
