@@ -244,9 +244,8 @@ public class ServerProfileService : IServerProfileService
 
             // Profile and data endpoints live on the same origin as the auth server
             var uri = new Uri(baseUrl);
-            var isDefaultPort = uri.IsDefaultPort;
 
-            var serverUrl = isDefaultPort
+            var serverUrl = uri.IsDefaultPort
                 ? $"{uri.Scheme}://{uri.Host}"
                 : $"{uri.Scheme}://{uri.Host}:{uri.Port}";
 
