@@ -175,9 +175,9 @@ public class OidcRemoteServicesTests
         // Hybrid: the newer server copy replaces the local one, and an update reaches both.
         var services = await SignedIn(Servers(server, o => o.ProfileStorage = ProfileStorageMode.Hybrid));
         var hybrid = services.GetRequiredService<IUserProfileService>();
-        var local2 = services.GetRequiredService<LocalUserProfileService>();
+        var localCopy = services.GetRequiredService<LocalUserProfileService>();
         Assert.Equal("Remote", (await hybrid.GetProfileAsync())!.DisplayName);
-        Assert.Equal("Remote", (await local2.GetProfileAsync())!.DisplayName);
+        Assert.Equal("Remote", (await localCopy.GetProfileAsync())!.DisplayName);
         await hybrid.UpdateProfileAsync(new SharedProfile { DisplayName = "Both" });
         Assert.Equal("Both", (await remote.GetProfileAsync())!.DisplayName);
 
