@@ -44,9 +44,9 @@ public sealed class SqliteStorageTests : IDisposable
             await storage.SetAsync<string?>("identity.nulled", null);
         }
 
-        using var sp2 = Provider(shared);
-        using var scope2 = sp2.CreateScope();
-        var again = scope2.ServiceProvider.GetRequiredService<IIdentityStorage>();
+        using var newProvider = Provider(shared);
+        using var newScope = newProvider.CreateScope();
+        var again = newScope.ServiceProvider.GetRequiredService<IIdentityStorage>();
         Assert.Equal("abc", await again.GetAsync<string>("identity.access_token"));
         Assert.Equal(new Token("t", 42), await again.GetAsync<Token>("identity.token"));
         Assert.Null(await again.GetAsync<string>("identity.gone"));
